@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+namespace AISuperBuild.Views
+{
+    public partial class ChatHistoryPanelView : UserControl
+    {
+        public ChatHistoryPanelView()
+        {
+            // Loads the XAML layout, which is currently an empty Grid.
+            InitializeComponent();
+        }
+    }
+}

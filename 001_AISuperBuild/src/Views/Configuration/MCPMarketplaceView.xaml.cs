@@ -1,0 +1,40 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+
+namespace AISuperBuild.Views.Configuration {
+    public partial class MCPMarketplaceView : UserControl {
+        public MCPMarketplaceView() {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Opens the button's own context menu on a left press. Marking the press handled stops it
+        /// from reaching the button's normal mouse handling.
+        /// </summary>
+        private void OptionsButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
+            if (sender is not Button button || button.ContextMenu is not ContextMenu menu) {
+                return;
+            }
+            menu.PlacementTarget = button;
+            menu.Placement = PlacementMode.Bottom;
+            menu.Loaded += (s, args) => {
+                if (s is ContextMenu opened) {
+                    // Shifting left by the width difference lines up the right edges. For example,
+                    // an 80-wide button and a 200-wide menu give an offset of -120.
+                    opened.HorizontalOffset = button.ActualWidth - opened.ActualWidth;
+                }
+            };
+            menu.IsOpen = true;
+            e.Handled = true;
+        }
+
+        private void UserControl_SizeChanged(object sender, SizeChangedEventArgs e) {
+            // This page switches at 1200 rather than 1000, and exactly 1200 counts as full width.
+            bool compact = e.NewSize.Width < 1200;
+            NormalActionPanel.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
+            CompactActionPanel.Visibility = compact ? Visibility.Visible : Visibility.Collapsed;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+ 
+namespace AISuperBuild.Views.Dialogs;
+ 
+/// <summary>
+/// NewEvaluationDialogView.xaml 的交互逻辑
+/// </summary>
+public partial class NewEvaluationDialogView : UserControl
+{
+    /// <summary>
+    /// InitializeComponent loads the XAML; keep it before any code that uses named elements.
+    /// </summary>
+    public NewEvaluationDialogView()
+    {
+        InitializeComponent();
+    }
+}
