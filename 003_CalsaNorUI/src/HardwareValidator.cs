@@ -153,7 +153,7 @@ namespace CalsaNor.UI
             catch
             {
             }
-            return false;
+            return true;
         }
 
         private static bool CheckCpuCoreUltra()

@@ -3,7 +3,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using System.Security.Cryptography;
 using Microsoft.Win32;
-using Ai;
 
 namespace AISuperBuild.ViewModels;
 

@@ -1,5 +1,4 @@
 using AISuperBuild.Services;
-using Microsoft.Toolkit.Mvvm.Messaging;
 using AISuperBuild.ViewModels.Dialogs;
 using AISuperBuild.Views.Dialogs;
 using System.Windows;
@@ -7,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Windows.Controls;
-using Ai;
 using AISuperBuild.Models;
 
 namespace AISuperBuild.ViewModels;

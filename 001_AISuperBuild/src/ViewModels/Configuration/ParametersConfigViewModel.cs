@@ -153,7 +153,7 @@ namespace AISuperBuild.ViewModels.Configuration
         }
 
         /// <summary>
-        /// Implemented from INavigationAware interface. Called by the host container when navigation to this view is complete.
+        /// Implemented from INavigationEvents interface. Called by the host container when navigation to this view is complete.
         /// Used here to load the configuration profiles.
         /// </summary>
         /// <param name="parameter">The navigation parameter (not used in this case).</param>

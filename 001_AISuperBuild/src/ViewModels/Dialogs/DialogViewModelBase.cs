@@ -11,5 +11,7 @@ public abstract class DialogViewModelBase<TResult> : BaseViewModel
     public string Title { get; set; }
     public DialogPosition Position { get; set; }
     public event Action<TResult> CloseRequested;
+    protected DialogViewModelBase() { }
+    protected DialogViewModelBase(string title) { Title = title; }
     protected void Close(TResult result) { CloseRequested?.Invoke(result); }
 }

@@ -1,0 +1,9 @@
+namespace AISuperBuild.ViewModels.Dialogs;
+
+/// <summary>
+/// Where a dialog opens.
+/// </summary>
+public enum DialogPosition
+{
+    CenterOwner
+}
