@@ -52,4 +52,12 @@ namespace AISuperBuild.DTOs
 
         [JsonPropertyName("MemoryInGB")] public int MemoryInGB { get; set; }
     }
+
+    public class CpuInfoDTO
+    {
+    }
+
+    public class NpuInfoDTO
+    {
+    }
 }

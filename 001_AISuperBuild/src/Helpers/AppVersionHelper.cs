@@ -90,7 +90,7 @@ namespace AISuperBuild.Helpers
         public static string GetAppVersion()
         {
             // Unlike the display string, this keeps all four parts, revision included.
-            return Assembly.GetExecutingAssembly().GetName().Version.ToString() ?? CurrentVersion;
+            return Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? CurrentVersion;
         }
     }
 }

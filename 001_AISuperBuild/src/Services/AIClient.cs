@@ -287,4 +287,15 @@ public class AIClient : IDisposable
             return (new SetModelResult.HttpError(), null);
         }
     }
+
+    public void Dispose() => httpClient.Dispose();
+}
+
+public enum State { Unknown, Preparing, Installed, Downloaded }
+
+public abstract record SetModelResult
+{
+    public record Success : SetModelResult;
+    public record Failed : SetModelResult;
+    public record HttpError : SetModelResult;
 }

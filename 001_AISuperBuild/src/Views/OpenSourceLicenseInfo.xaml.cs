@@ -53,7 +53,7 @@ namespace AISuperBuild.Views
                 // A missing file leaves the document empty, since the constructor cleared it.
                 if (!File.Exists(path))
                 {
-                    MessageBox.Show($"Cannot file: {path}", "error",
+                    MessageBox.Show($"Cannot find file: {path}", "error",
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
