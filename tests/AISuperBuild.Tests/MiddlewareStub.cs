@@ -1,0 +1,49 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using AISuperBuild.Services.ClientService;
+using Microsoft.Extensions.Configuration;
+
+namespace AISuperBuild.Tests;
+
+/// <summary>
+/// The middleware stand-in run as a process on a free 127.0.0.1 port, with its model hub and
+/// download source in a temp folder, and the app's gRPC client pointed at it.
+/// </summary>
+public sealed class MiddlewareStub : IDisposable
+{
+    private readonly Process _process;
+    public string Url { get; }
+    public string Dir { get; } = Directory.CreateTempSubdirectory("aisb-mw").FullName;
+    public string ModelHub => Path.Combine(Dir, "hub");
+    public string Source => Path.Combine(Dir, "source");
+    public GrpcClientService Client { get; }
+
+    /// <param name="sourceModels">Model folders the download source offers (the first of each type becomes active).</param>
+    public MiddlewareStub(params string[] sourceModels)
+    {
+        foreach (var m in sourceModels) Directory.CreateDirectory(Path.Combine(Source, m));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        _process = Process.Start(new ProcessStartInfo("dotnet",
+            $"SuperBuilderMiddleware.dll --urls {Url} --Kestrel:EndpointDefaults:Protocols=Http2 --Middleware:ModelHub={ModelHub} --Middleware:DownloadSource={Source} --Logging:LogLevel:Default=Warning")
+        { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
+        _process.BeginOutputReadLine();
+        Client = new GrpcClientService(new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["AppSettings:IntelGrpcUrl"] = Url }).Build());
+        for (var deadline = DateTime.Now.AddSeconds(30); Client.GetSystemInfoAsync().Result == ""; Thread.Sleep(200))
+        {
+            if (DateTime.Now > deadline || _process.HasExited) throw new TimeoutException("middleware stand-in did not start");
+        }
+    }
+
+    public void Dispose()
+    {
+        Client.Dispose();
+        _process.Kill(true);
+        _process.WaitForExit();
+        Directory.Delete(Dir, true);
+    }
+}
