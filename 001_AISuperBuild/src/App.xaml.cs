@@ -1,4 +1,12 @@
 using System.Windows;
+using AISuperBuild.Helpers;
+using AISuperBuild.Services.ClientService;
+using AISuperBuild.Services.Configuration;
+using AISuperBuild.Services.Dialog;
+using AISuperBuild.Services.UI;
+using AISuperBuild.ViewModels;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace AISuperBuild;
 
@@ -7,4 +15,65 @@ namespace AISuperBuild;
 /// </summary>
 public partial class App : Application
 {
+    private ServiceProvider? _services;
+
+    /// <summary>
+    /// Every service against its interface and the view models; areas add one line each.
+    /// Configuration pages need no line here: ConfigurationMainViewModel creates them from their
+    /// constructor's services.
+    /// </summary>
+    private static void ConfigureServices(IServiceCollection services, IConfiguration configuration)
+    {
+        services.AddSingleton(configuration);
+
+        // Middleware, settings
+        services.AddSingleton<IClient, GrpcClientService>();
+        services.AddSingleton<IConfigService, ConfigService>();
+        services.AddSingleton<SettingsService>();
+        services.AddSingleton<IConfigUpdateService, ConfigUpdateService>();
+
+        // Dialogs
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton<IFileDialogService, FileDialogService>();
+        services.AddSingleton<IExportDialogService, ExportDialogService>();
+
+        // Shell
+        services.AddSingleton<MainViewModel>();
+        services.AddSingleton<NavigationViewModel>();
+        services.AddSingleton<ConfigurationMainViewModel>();
+    }
+
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        // Commands run as async void lambdas: their failures are logged here instead of ending the app.
+        DispatcherUnhandledException += (_, args) =>
+        {
+            LogHelper.LogDebug("Unhandled exception: " + args.Exception);
+            args.Handled = true;
+        };
+
+        var configuration = new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json", optional: true)
+            .Build();
+        var services = new ServiceCollection();
+        ConfigureServices(services, configuration);
+        _services = services.BuildServiceProvider();
+
+        var mainViewModel = _services.GetRequiredService<MainViewModel>();
+        MainWindow = new MainWindow(mainViewModel);
+        MainWindow.Show();
+        mainViewModel.NavigationVM.GoToChat();
+
+        // Start tasks. Services that follow the config (e.g. the model list) are created before it loads.
+        await _services.GetRequiredService<IConfigService>().LoadConfigAsync();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // Disposes the middleware client, which tells the middleware this client is gone.
+        _services?.Dispose();
+        base.OnExit(e);
+    }
 }

@@ -3,7 +3,11 @@ using AISuperBuild.Helpers;
 using AISuperBuild.Localization;
 using AISuperBuild.Models;
 using AISuperBuild.Services.Configuration;
+using AISuperBuild.Services.UI;
+using AISuperBuild.ViewModels;
+using AISuperBuild.ViewModels.Configuration;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -17,12 +21,12 @@ namespace AISuperBuild.Tests;
 public class AppDataCollection { }
 
 [Collection("AppData")]
-public class SettingsTests : IDisposable
+public class CoreTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("aisb-home").FullName;
     private readonly string? _oldHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
-    public SettingsTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
+    public CoreTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
 
     public void Dispose()
     {
@@ -74,9 +78,10 @@ public class SettingsTests : IDisposable
         await settings.UpdateCurAssistantConfigAsync("Mine");
         Assert.Equal("Mine", (string?)JObject.Parse(File.ReadAllText(PathHelper.GetCurrentAssistantModeConfigPath()))["cur_assistant"]);
 
-        settings.UIPreferences = new UIPreferences { IsMaximized = true };
         settings.McpSettings.ShowMCPMarketplaceReminder = false;
         settings.SaveSettings();
+        // The main window saves its state on closing; the next start restores it.
+        new MainViewModel(null!, settings).SaveUIPreferences(new UIPreferences { IsMaximized = true });
 
         var config = OfflineConfig();
         config.LocalConfig.OpenAiModel = "gpt-x";
@@ -85,7 +90,7 @@ public class SettingsTests : IDisposable
 
         var restarted = new SettingsService(OfflineConfig());
         Assert.Equal("Mine", await restarted.GetCurAssistantConfigAsync());
-        Assert.True(restarted.UIPreferences.IsMaximized);
+        Assert.True(new MainViewModel(null!, restarted).UIPreferences.IsMaximized);
         Assert.False(restarted.McpSettings.ShowMCPMarketplaceReminder);
         var local = OfflineConfig().LocalConfig;
         Assert.Equal(("gpt-x", "Azure"), (local.OpenAiModel, local.LastApiType));
@@ -123,5 +128,41 @@ public class SettingsTests : IDisposable
         Assert.Equal("外观", loc["SettingPanelView_Appearance"]);
         Assert.Equal("Ready", loc["Status_Ready"]);
         loc.CurrentCulture = culture;
+    }
+
+    public sealed class Page(IConfigService config) : INavigationAware, INavigationEvents, IDisposable
+    {
+        public IConfigService Config { get; } = config;
+        public Action<Type, object?> Navigate { get; set; } = null!;
+        public object? Parameter { get; private set; }
+        public bool Disposed { get; private set; }
+        public void OnNavigatedTo(object? parameter) => Parameter = parameter;
+        public void Dispose() => Disposed = true;
+    }
+
+    [Fact]
+    public void ConfigurationPagesAreCreatedPerNavigationAndDisposedWhenLeft()
+    {
+        var services = new ServiceCollection()
+            .AddSingleton<IConfigService>(OfflineConfig())
+            .AddSingleton<IFileDialogService, FileDialogService>()
+            .AddSingleton<NavigationViewModel>()
+            .AddSingleton<ConfigurationMainViewModel>()
+            .BuildServiceProvider();
+        var shell = services.GetRequiredService<ConfigurationMainViewModel>();
+        Assert.IsType<ConfigInfoViewModel>(shell.CurrentPageViewModel);
+        var menuEntry = shell.SelectedNavigationItem;
+
+        shell.Navigate(typeof(Page), "first");
+        var page = Assert.IsType<Page>(shell.CurrentPageViewModel);
+        Assert.Equal("first", page.Parameter);
+        Assert.Same(services.GetRequiredService<IConfigService>(), page.Config);
+
+        page.Navigate(typeof(Page), "second");
+        var next = Assert.IsType<Page>(shell.CurrentPageViewModel);
+        Assert.NotSame(page, next);
+        Assert.True(page.Disposed);
+        Assert.Equal("second", next.Parameter);
+        Assert.Same(menuEntry, shell.SelectedNavigationItem);
     }
 }
