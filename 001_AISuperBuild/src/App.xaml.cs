@@ -66,7 +66,8 @@ public partial class App : Application
         MainWindow.Show();
         mainViewModel.NavigationVM.GoToChat();
 
-        // Start tasks. Services that follow the config (e.g. the model list) are created before it loads.
+        // Start tasks. Services that rebuild from the config (e.g. IModelService) must be resolved
+        // before this line, so that they see the load.
         await _services.GetRequiredService<IConfigService>().LoadConfigAsync();
     }
 

@@ -36,7 +36,7 @@ public class CoreTests : IDisposable
 
     /// <summary>A client for a port nothing listens on: the middleware is unreachable.</summary>
     private static ConfigService OfflineConfig() => new(new Services.ClientService.GrpcClientService(new ConfigurationBuilder()
-        .AddInMemoryCollection(new Dictionary<string, string?> { ["AppSettings:IntelGrpcUrl"] = "http://127.0.0.1:9" }).Build()));
+        .AddInMemoryCollection(new Dictionary<string, string?> { ["AppSettings:IntelGrpcUrl"] = MiddlewareStub.FreeUrl() }).Build()));
 
     [Fact]
     public async Task AssistantProfilesAreStoredWithTheMiddlewareParameterNames()

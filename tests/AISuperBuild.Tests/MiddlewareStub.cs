@@ -23,10 +23,7 @@ public sealed class MiddlewareStub : IDisposable
     public MiddlewareStub(params string[] sourceModels)
     {
         foreach (var m in sourceModels) Directory.CreateDirectory(Path.Combine(Source, m));
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        Url = FreeUrl();
         _process = Process.Start(new ProcessStartInfo("dotnet",
             $"SuperBuilderMiddleware.dll --urls {Url} --Kestrel:EndpointDefaults:Protocols=Http2 --Middleware:ModelHub={ModelHub} --Middleware:DownloadSource={Source} --Logging:LogLevel:Default=Warning")
         { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
@@ -37,6 +34,16 @@ public sealed class MiddlewareStub : IDisposable
         {
             if (DateTime.Now > deadline || _process.HasExited) throw new TimeoutException("middleware stand-in did not start");
         }
+    }
+
+    /// <summary>A localhost URL on a port nothing listens on.</summary>
+    public static string FreeUrl()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        return url;
     }
 
     public void Dispose()
