@@ -37,6 +37,11 @@ public partial class App : Application
         services.AddSingleton<IFileDialogService, FileDialogService>();
         services.AddSingleton<IExportDialogService, ExportDialogService>();
 
+        // Assistants, knowledge base
+        services.AddSingleton<Services.Assistants.IAIAssistantService, Services.Assistants.AIAssistantService>();
+        services.AddSingleton<Services.RAG.IRAGUploadService, Services.RAG.RAGUploadService>();
+        services.AddSingleton<Services.RAG.IRAGStateService, Services.RAG.RAGStateService>();
+
         // Shell
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<NavigationViewModel>();

@@ -9,10 +9,6 @@ namespace AISuperBuild.Services.RAG
     /// </summary>
     public class RAGUploadService : IRAGUploadService
     {
-        /// <summary>
-        /// Outside the lock, the flag is read and set, so two callers of ProcessUploadQueueAsync
-        /// can both see it false and each run a loop.
-        /// </summary>
         private readonly IClient _clientService;
         private readonly object _queueLock = new object();
         private bool _isProcessing = false;
@@ -48,8 +44,8 @@ namespace AISuperBuild.Services.RAG
         }
         public void EnqueueRetry(RAGFileItem item)
         {
-            _uploadQueue.Enqueue(item!);
-            ProcessUploadQueueAsync();
+            lock (_queueLock) _uploadQueue.Enqueue(item!);
+            _ = Task.Run(ProcessUploadQueueAsync);
         }
 
         public void CancelFile(RAGFileItem item)
@@ -67,8 +63,11 @@ namespace AISuperBuild.Services.RAG
         {
             // A second caller leaves here, and the running loop picks up items queued after it
             // started.
-            if (_isProcessing) return;
-            _isProcessing = true;
+            lock (_queueLock)
+            {
+                if (_isProcessing) return;
+                _isProcessing = true;
+            }
             try
             {
                 while (true) // 循环处理，直到队列为空
@@ -79,6 +78,7 @@ namespace AISuperBuild.Services.RAG
                     {
                         if (!_uploadQueue.Any())
                         {
+                            _isProcessing = false;
                             break; // 队列为空，退出循环
                         }
                         itemToUpload = _uploadQueue.Dequeue();
