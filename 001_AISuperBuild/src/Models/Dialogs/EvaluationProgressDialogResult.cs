@@ -8,7 +8,10 @@ namespace AISuperBuild.Models.Dialogs
     {
         KeepRunning,
         Reset,
-        Stop
+        Stop,
+        Close,
+        ViewDetails,
+        Cancelled
     }
 
     public class EvaluationProgressDialogResult

@@ -20,7 +20,7 @@ public class GrpcEvaluationService : IEvaluationService, IDisposable
     /// </summary>
     public GrpcEvaluationService(IConfiguration configuration)
     {
-        string url = configuration.GetValue<string>("AppSettings:EvaluationGrpcUrl") ?? "http://localhost:500";
+        string url = configuration.GetValue<string>("AppSettings:EvaluationGrpcUrl") ?? "http://localhost:5000";
         _channel = GrpcChannel.ForAddress(url);
         _client = new AISuperBuildService.AISuperBuildService.AISuperBuildServiceClient(_channel);
     }
