@@ -53,4 +53,12 @@ namespace AISuperBuild.DTOs
         [JsonProperty("locales")]
         public Dictionary<string, McpLocaleDetail> Locales { get; set; } = null!;
     }
+
+    public class McpLocaleDetail
+    {
+        [JsonProperty("name")]
+        public string Name { get; set; } = null!;
+        [JsonProperty("description")]
+        public string Description { get; set; } = null!;
+    }
 }

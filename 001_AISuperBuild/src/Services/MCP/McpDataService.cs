@@ -16,7 +16,11 @@ namespace AISuperBuild.Services.MCP
     public class McpDataService
     {
         private readonly HttpClient _httpClient;
-        private const string ApiUrl = "https://www.modelscope.cn/openapi/v1/mcp/servers";
+        /// <summary>
+        /// The marketplace API's base address: AppSettings:McpMarketplaceUrl, set at start.
+        /// </summary>
+        public static string BaseUrl { get; set; } = "https://www.modelscope.cn";
+        public static string ApiUrl => BaseUrl.TrimEnd('/') + "/openapi/v1/mcp/servers";
         
         // 本地缓存 (仅缓存服务器列表)
         private List<MCPMarketplaceItem> _cachedServerItems;
@@ -79,7 +83,7 @@ namespace AISuperBuild.Services.MCP
             {
                 // A failed refresh falls back to the last cached list, even an empty one. With no
                 // cache, the exception propagates.
-                if (_cachedServerItems != null) return _cachedServerItems;
+                if (_cachedServerItems != null) return _cachedServerItems.Select(CloneItem).ToList();
                 throw; // 向上抛出，让 Loader 弹出本地 JSON 加载的提示
             }
 
