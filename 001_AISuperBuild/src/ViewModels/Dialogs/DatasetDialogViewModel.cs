@@ -288,8 +288,7 @@ public class DatasetDialogViewModel : DialogViewModelBase<DatasetDialogResult>
 
         QaFilePath = qaPath;
 
-        // Keys and endpoint are restored, but model names and the API version are reset to empty
-        // rather than taken from the arguments.
+        // The stored settings of the chosen provider are restored.
         if (string.Equals(method, "advanced", StringComparison.OrdinalIgnoreCase))
         {
             IsAdvancedMethod = true;
@@ -297,15 +296,15 @@ public class DatasetDialogViewModel : DialogViewModelBase<DatasetDialogResult>
             {
                 IsOpenAISelected = true;
                 OpenAiKey = openAiKey;
-                OpenAiModel = "";
+                OpenAiModel = openAiModel;
             }
             else if (string.Equals(apiType, "Azure", StringComparison.OrdinalIgnoreCase))
             {
                 IsAzureSelected = true;
                 AzureEndpoint = azureEp;
                 AzureKey = azureKey;
-                AzureModel = "";
-                AzureApiVersion = "";
+                AzureModel = azureModel;
+                AzureApiVersion = azureVer;
             }
         }
         else

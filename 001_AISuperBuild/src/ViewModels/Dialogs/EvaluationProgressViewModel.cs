@@ -197,7 +197,14 @@ public class EvaluationProgressViewModel : DialogViewModelBase<EvaluationProgres
                     break;
                 }
 
-              
+                // Cancelled on the server (e.g. by another client) ends polling without a report.
+                if (string.Equals(resultReply.Status, "cancelled", StringComparison.OrdinalIgnoreCase))
+                {
+                    IsProcessing = false;
+                    Close(new EvaluationProgressDialogResult { Action = ProgressDialogAction.Cancelled });
+                    break;
+                }
+
                 // NotFound or Failed ends polling as an error. Other statuses keep polling.
                 if (string.Equals(resultReply.Status, "NotFound", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(resultReply.Status, "Failed", StringComparison.OrdinalIgnoreCase))
