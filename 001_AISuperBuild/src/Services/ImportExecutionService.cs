@@ -12,7 +12,6 @@ using AISuperBuild.Services.MCP;
 using AISuperBuild.Services.ModelService;
 using AISuperBuild.Services.RAG;
 using AISuperBuild.Helpers;
-using AISuperBuild.Helpers.AppState;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -786,12 +785,15 @@ namespace AISuperBuild.Services
 
                 // 3. Create temporary model placeholder
                 string validModelType = modelType == "Unknown" ? "chat_model" : modelType;
+                var priorStatus = _modelService.GetAllModels().FirstOrDefault(m => string.Equals(m.ModelInfo?.FullName, modelName, StringComparison.OrdinalIgnoreCase))?.Status;
                 var newItem = _modelService.CreatePlaceholderModel(modelName, validModelType, finalUploadPath);
                 // Pushed after the folder action, so on rollback the placeholder is removed before
                 // its files are deleted.
                 rollbackActions.Push(() => {
                     try {
-                        _modelService.RemoveLocalModel(newItem);
+                        // A model that existed before the import gets its status back instead of being removed.
+                        if (priorStatus.HasValue) newItem.Status = priorStatus.Value;
+                        else _modelService.RemoveLocalModel(newItem);
                     } catch {}
                 });
 

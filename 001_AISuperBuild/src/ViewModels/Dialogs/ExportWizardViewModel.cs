@@ -229,6 +229,10 @@ namespace AISuperBuild.ViewModels.Dialogs
 
                          HasMCPAgent = mcpCount > 0;
                          IncludeMCPAgent = HasMCPAgent;
+                         OnPropertyChanged(nameof(IncludeAssistants));
+                         OnPropertyChanged(nameof(IncludeModels));
+                         OnPropertyChanged(nameof(IncludeKnowledgeBase));
+                         OnPropertyChanged(nameof(IncludeMCPAgent));
                      });
                 }
                 catch (Exception ex) 

@@ -1,4 +1,3 @@
-using AISuperBuild.Abstractions;
 using AISuperBuild.Commands;
 using AISuperBuild.Helpers;
 using AISuperBuild.Models;
@@ -213,6 +212,10 @@ namespace AISuperBuild.ViewModels.Dialogs
                 IncludeModels = HasModels;
                 IncludeKnowledgeBase = HasKnowledgeBase;
                 IncludeMCPAgents = HasMCPAgents;
+                OnPropertyChanged(nameof(IncludeAssistants));
+                OnPropertyChanged(nameof(IncludeModels));
+                OnPropertyChanged(nameof(IncludeKnowledgeBase));
+                OnPropertyChanged(nameof(IncludeMCPAgents));
 
                 CurrentState = ImportWizardState.Selection;
                 LogHelper.LogDebug("[ImportWizard] Moved to Selection state.");
@@ -305,6 +308,7 @@ namespace AISuperBuild.ViewModels.Dialogs
             {
                 LogHelper.LogDebug($"[ImportWizard] Import Execution Error: {ex}");
                 StatusMessage = "Error: " + ex.Message;
+                CurrentState = ImportWizardState.Completed;
             }
         }
 

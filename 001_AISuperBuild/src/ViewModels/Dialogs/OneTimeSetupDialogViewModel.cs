@@ -74,7 +74,7 @@ namespace AISuperBuild.ViewModels.Dialogs
 
 
         /// <summary>
-        /// Nothing here changes HasSkippedItems notifications when items are added to this list.
+        /// Filled by Initialize, which then raises HasSkippedItems.
         /// </summary>
         public ObservableCollection<string> SkippedItems { get; } = [];
 
@@ -226,6 +226,10 @@ namespace AISuperBuild.ViewModels.Dialogs
             _downloadPath = downloadPath ?? string.Empty;
             Title = title;
             HeaderMessage = headerMessage;
+            ActionButtonText = actionButtonText;
+            SkippedItems.Clear();
+            foreach (var name in skippedNames ?? []) SkippedItems.Add(name);
+            OnPropertyChanged(nameof(HasSkippedItems));
             // Must run before anything reads IsConsentChecked, because this setter overwrites
             // consent.
             IsLicenseCheckRequired = requireLicense;

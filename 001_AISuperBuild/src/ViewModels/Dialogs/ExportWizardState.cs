@@ -1,0 +1,8 @@
+namespace AISuperBuild.ViewModels.Dialogs;
+
+public enum ExportWizardState
+{
+    Selection,
+    Progress,
+    Completed
+}
