@@ -72,8 +72,8 @@ namespace AISuperBuild.Services.ModelService
                 _modelList = filteredModels.Select(info =>
                     {
                         // A model without a FullName can never match a folder, so it is always
-                        // marked Ready.
-                        var status = !string.IsNullOrEmpty(info.FullName) && missingModelsSet.Contains(info.FullName) ? ModelStatus.Download : ModelStatus.Ready;
+                        // marked Available.
+                        var status = !string.IsNullOrEmpty(info.FullName) && missingModelsSet.Contains(info.FullName) ? ModelStatus.Download : ModelStatus.Available;
                         return new ModelItem
                         {
                             ModelInfo = info,
@@ -198,7 +198,7 @@ namespace AISuperBuild.Services.ModelService
                 _modelList = filteredModels
                     .Select(info => 
                     {
-                        var status = !string.IsNullOrEmpty(info.FullName) && missingModelsSet.Contains(info.FullName) ? ModelStatus.Download : ModelStatus.Ready;
+                        var status = !string.IsNullOrEmpty(info.FullName) && missingModelsSet.Contains(info.FullName) ? ModelStatus.Download : ModelStatus.Available;
                         return new ModelItem
                         {
                             ModelInfo = info,
