@@ -17,6 +17,7 @@ public class ConfigurationMainViewModel : BaseViewModel
     public static readonly List<NavigationItem> Pages = new()
     {
         new() { Name = "Configuration", ViewModelType = typeof(ConfigInfoViewModel), IconStyleKey = "Icon.Configuration" },
+        new() { Name = "Knowledge Base", ViewModelType = typeof(KnowledgebaseViewModel), IconStyleKey = "Icon.KnowledgeBase" },
     };
 
     private readonly IServiceProvider _services;
