@@ -12,6 +12,10 @@ namespace AISuperBuild.Services
         Task<ImportAnalysisResult> AnalyzeZipAsync(string zipPath, string? password = null, CancellationToken token = default);
         Task<ImportSummary> ExecuteImportAsync(string tempPath, ImportOptions options, IProgress<(string Message, int Percent)> progress, CancellationToken token);
         void Cleanup(string tempPath);
+        /// <summary>
+        /// Applies what a setup-mode import staged, once the middleware is ready.
+        /// </summary>
+        Task ApplyPendingAsync();
     }
 
     /// <summary>

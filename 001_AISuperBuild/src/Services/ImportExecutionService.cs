@@ -726,6 +726,23 @@ namespace AISuperBuild.Services
         }
 
         /// <summary>
+        /// The MCP agents of import_pending\mcp_pending.json are imported (the file is removed
+        /// after) and the knowledge-base files still ReadyForUpload are queued for upload.
+        /// </summary>
+        public async Task ApplyPendingAsync()
+        {
+            string pendingMcp = Path.Combine(PathHelper.GetAppFolderPath(), "import_pending", "mcp_pending.json");
+            if (File.Exists(pendingMcp))
+            {
+                int imported = await McpImportHelper.ImportMcpAgentsAsync(_mcpService, await File.ReadAllTextAsync(pendingMcp));
+                LogHelper.LogDebug($"[ImportExec] Applied {imported} pending MCP agents.");
+                File.Delete(pendingMcp);
+            }
+            var pendingKb = _ragStateService.GetAllFiles().Where(f => f.Status == RAGFileStatus.ReadyForUpload).ToList();
+            if (pendingKb.Any()) _uploadService.EnqueueFiles(pendingKb);
+        }
+
+        /// <summary>
         /// Extracts one model zip into staging and registers a placeholder model. Both steps push
         /// rollback actions, and on any error the temp extract folder is removed before rethrowing.
         /// </summary>

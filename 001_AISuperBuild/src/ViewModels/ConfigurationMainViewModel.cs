@@ -18,6 +18,9 @@ public class ConfigurationMainViewModel : BaseViewModel
     {
         new() { Name = "Configuration", ViewModelType = typeof(ConfigInfoViewModel), IconStyleKey = "Icon.Configuration" },
         new() { Name = "Knowledge Base", ViewModelType = typeof(KnowledgebaseViewModel), IconStyleKey = "Icon.KnowledgeBase" },
+        new() { Name = "MCP Agents", ViewModelType = typeof(AgentManagementViewModel), IconStyleKey = "Icon.MCPAgents" },
+        new() { Name = "MCP Servers", ViewModelType = typeof(MCPServerListViewModel), IconStyleKey = "Icon.MCPServers" },
+        new() { Name = "MCP Marketplace", ViewModelType = typeof(MCPMarketplaceViewModel), IconStyleKey = "Icon.MCPMarketplace" },
     };
 
     private readonly IServiceProvider _services;
