@@ -42,6 +42,10 @@ public partial class App : Application
         services.AddSingleton<Services.RAG.IRAGUploadService, Services.RAG.RAGUploadService>();
         services.AddSingleton<Services.RAG.IRAGStateService, Services.RAG.RAGStateService>();
 
+        // MCP servers, agents, marketplace
+        services.AddSingleton<Services.MCP.IMCPService, Services.MCP.MCPService>();
+        Services.MCP.McpDataService.BaseUrl = configuration["AppSettings:McpMarketplaceUrl"] ?? Services.MCP.McpDataService.BaseUrl;
+
         // Shell
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<NavigationViewModel>();
@@ -74,10 +78,13 @@ public partial class App : Application
         // Start tasks. Services that rebuild from the config (e.g. IModelService) must be resolved
         // before this line, so that they see the load.
         await _services.GetRequiredService<IConfigService>().LoadConfigAsync();
+        await _services.GetRequiredService<Services.MCP.IMCPService>().InitializeAsync();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // Stops the running MCP agents first, off the UI thread (their awaits must not wait for it).
+        if (_services != null) Task.Run(() => _services.GetRequiredService<Services.MCP.IMCPService>().StopMCPAgents()).Wait(TimeSpan.FromSeconds(5));
         // Disposes the middleware client, which tells the middleware this client is gone.
         _services?.Dispose();
         base.OnExit(e);

@@ -116,6 +116,15 @@ namespace AISuperBuild.Models
             get => _isSelected;
             set => SetProperty(ref _isSelected, value);
         }
+        private bool _isActive;
+        /// <summary>
+        /// Whether the middleware runs this server now (GetActiveMCPServers); set by the server list page.
+        /// </summary>
+        public bool IsActive
+        {
+            get => _isActive;
+            set => SetProperty(ref _isActive, value);
+        }
         public MCPServerItem() { }
         public MCPServerItem(int id, string serverName, string command, string args, string url, string env)
         {

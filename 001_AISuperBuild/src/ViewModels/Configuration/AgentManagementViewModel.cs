@@ -17,7 +17,7 @@ using System.Windows.Input;
 
 namespace AISuperBuild.ViewModels.Configuration;
 
-public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavigationAware
+public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavigationAware, IDisposable
 {
     #region Fields and Properties
 
@@ -89,6 +89,7 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
             {
                 (PreviousPageCommand as RelayCommand)?.RaiseCanExecuteChanged();
                 (NextPageCommand as RelayCommand)?.RaiseCanExecuteChanged();
+                OnPropertyChanged(nameof(PaginationText));
                 UpdateDisplayList();
             }
         }
@@ -106,6 +107,8 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
                 // The old page number may lie past the end under the new size, e.g. page 5 at size
                 // 10 with 45 items has no page 5 at size 20.
                 CurrentPage = 1; // Reset to first page to avoid empty results
+                OnPropertyChanged(nameof(TotalPages));
+                OnPropertyChanged(nameof(PaginationText));
                 UpdateDisplayList();
             }
         }
@@ -262,7 +265,6 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
             // IsStarted is recomputed on every refresh, so it follows the service's running list
             // rather than the item's previous value.
             item.IsStarted = activeAgentNames.Contains(item.Name);
-            item.PropertyChanged += OnMCPAgentItemPropertyChanged;
             DisplayMCPAgentList.Add(item);
         }
     }
@@ -343,7 +345,7 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
 
         var isConfirmed = await _dialogService.ShowDialogAsync<AlertYNDialogViewModel, bool>(vm =>
             {
-                vm.Title = "Delete the Server";
+                vm.Title = "Delete the Agent";
                 vm.Message = $"This will delete \"{item.Name}\" and simultaneously remove it from the chat's MCP agent list.";
                 vm.YesButtonText = "Delete";
                 vm.NoButtonText = "Cancel";
@@ -509,8 +511,8 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
                     // out of successCount.
                     var newAgentItem = new MCPAgentItem(0, agentDto.Name, agentDto.Description, agentDto.SystemPrompt, newServerIds, serverNames);
 
-                    await _mcpService.AddMCPAgentAsync(newAgentItem);
-                    successCount++;
+                    if ((await _mcpService.AddMCPAgentAsync(newAgentItem)).Success)
+                        successCount++;
                 }
                 catch (Exception)
                 {

@@ -1,6 +1,5 @@
 using AISuperBuild.Commands;
 using AISuperBuild.Models;
-using AISuperBuild.Services.AgentBuilder;
 using AISuperBuild.Services.Configuration;
 using AISuperBuild.Services.Dialog;
 using AISuperBuild.Services.MCP;
@@ -66,7 +65,7 @@ public class MCPMarketplaceViewModel : BaseViewModel, INavigationAware
     private bool _hasFetchError;
     private int _totalItems;
     private readonly HttpClient _httpClient;
-    private string url = "https://www.modelscope.cn/openapi/v1/mcp/servers";
+    private string url = McpDataService.ApiUrl;
     private ObservableCollection<MCPMarketplaceItem> _serverList = new();
     private McpSortOption _mcpItemSortListSelection;
 
@@ -108,12 +107,12 @@ public class MCPMarketplaceViewModel : BaseViewModel, INavigationAware
         {
             if (SetProperty(ref _selectedMcpSource, value))
             {
-                // Choosing the docker source drops the loaded items and stops the busy state
-                // without fetching; the list on screen is only rebuilt by the next
-                // ApplyFiltersAndSort.
+                // Choosing the docker source drops the loaded items, empties the page and stops the
+                // busy state without fetching.
                 if (value?.Value == "docker")
                 {
                     _allServerItems.Clear();
+                    ApplyFiltersAndSort();
                     IsRefreshing = false;
                 }
                 else if (_isInitialized)
@@ -454,7 +453,7 @@ public class MCPMarketplaceViewModel : BaseViewModel, INavigationAware
         }
         catch (Exception)
         {
-            // ignore
+            HasFetchError = true;
         }
         finally
         {
@@ -521,7 +520,7 @@ public class MCPMarketplaceViewModel : BaseViewModel, INavigationAware
         string command = string.Empty;
         string args = string.Empty;
 
-        string url = "https://www.modelscope.cn/openapi/v1/mcp/servers/" + Uri.EscapeDataString(id);
+        string url = McpDataService.ApiUrl + "/" + Uri.EscapeDataString(id);
         var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Add("Accept", "application/json");
         request.Headers.Add("User-Agent", "IntelAIA/2.2.0");
@@ -770,7 +769,7 @@ public class MCPMarketplaceViewModel : BaseViewModel, INavigationAware
                         await _dialogService.ShowDialogAsync<AlertDialogViewModel, bool>(vm =>
                         {
                             vm.Title = "Cannot Remove";
-                            vm.Message = $"This {runningNamesStr} is currently applied to the agent and cannot be deleted";
+                            vm.Message = $"This MCP server is currently applied to the running agent {runningNamesStr} and cannot be deleted";
                         });
                         return;
                     }
@@ -819,7 +818,7 @@ public class MCPMarketplaceViewModel : BaseViewModel, INavigationAware
 
     public async Task<string> GetModelScopeMcpNameById(string id)
     {
-        string url = "https://www.modelscope.cn/openapi/v1/mcp/servers/" + Uri.EscapeDataString(id);
+        string url = McpDataService.ApiUrl + "/" + Uri.EscapeDataString(id);
         var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Add("Accept", "application/json");
         request.Headers.Add("User-Agent", "IntelAIA/2.2.0");

@@ -16,7 +16,7 @@ namespace AISuperBuild.ViewModels.Dialogs
         public ICommand CancelCommand { get; }
 
 
-        public NoServersFoundDialogViewModel() : base("string.Empty")
+        public NoServersFoundDialogViewModel() : base(string.Empty)
         {
             GoToSettingsCommand = new RelayCommand(_ => Close(true));
             CancelCommand = new RelayCommand(_ => Close(false));
