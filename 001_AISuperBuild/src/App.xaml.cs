@@ -46,6 +46,10 @@ public partial class App : Application
         services.AddSingleton<Services.MCP.IMCPService, Services.MCP.MCPService>();
         Services.MCP.McpDataService.BaseUrl = configuration["AppSettings:McpMarketplaceUrl"] ?? Services.MCP.McpDataService.BaseUrl;
 
+        // Chat
+        services.AddSingleton<SessionViewModel>();
+        services.AddSingleton<ChatViewModel>();
+
         // Shell
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<NavigationViewModel>();
@@ -78,6 +82,7 @@ public partial class App : Application
         // Start tasks. Services that rebuild from the config (e.g. IModelService) must be resolved
         // before this line, so that they see the load.
         await _services.GetRequiredService<IConfigService>().LoadConfigAsync();
+        await _services.GetRequiredService<SessionViewModel>().LoadHistoryAsync();
         await _services.GetRequiredService<Services.MCP.IMCPService>().InitializeAsync();
     }
 

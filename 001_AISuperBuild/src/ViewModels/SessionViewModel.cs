@@ -14,7 +14,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using static AISuperBuild.ServerComm;
 
 namespace AISuperBuild.ViewModels
 {

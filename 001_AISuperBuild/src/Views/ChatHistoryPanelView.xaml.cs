@@ -6,7 +6,7 @@ namespace AISuperBuild.Views
     {
         public ChatHistoryPanelView()
         {
-            // Loads the XAML layout, which is currently an empty Grid.
+            // Loads the XAML layout.
             InitializeComponent();
         }
     }

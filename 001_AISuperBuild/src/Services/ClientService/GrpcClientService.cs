@@ -85,7 +85,7 @@ namespace AISuperBuild.Services.ClientService
 
             return sessionDtos.Select(dto =>
             {
-                var session = new ChatSession(dto.Id, dto.Name);
+                var session = new ChatSession(dto.Id, dto.Name) { Timestamp = dto.Date };
 
                 foreach (var msgDto in dto.Messages)
                 {
@@ -989,12 +989,12 @@ namespace AISuperBuild.Services.ClientService
             }
         }
 
-        public ValueTask DisposeAsync()
+        public async ValueTask DisposeAsync()
         {
             // Avoid duplicate Dispose operation. 
             if (_client == null && _channel == null)
             {
-                return ValueTask.CompletedTask;
+                return;
             }
 
             try
@@ -1003,7 +1003,8 @@ namespace AISuperBuild.Services.ClientService
                 // The disconnect call is given a token that cancels after five seconds, so the
                 // notice to the service is bounded in time; any exception it throws is swallowed
                 // so the channel below is still disposed.
-                _client!.DisconnectClientAsync(new SuperBuilderWinService.DisconnectClientRequest(), cancellationToken: cts.Token);
+                // Awaited before the channel is disposed (which would cancel it), off the caller's context so Dispose cannot deadlock a UI thread.
+                await _client!.DisconnectClientAsync(new SuperBuilderWinService.DisconnectClientRequest(), cancellationToken: cts.Token).ResponseAsync.ConfigureAwait(false);
             }
             catch { }
             finally
@@ -1015,8 +1016,6 @@ namespace AISuperBuild.Services.ClientService
                 _channel = null;
                 _client = null;
             }
-
-            return ValueTask.CompletedTask;
         }
 
         // Make IDisposable work correctly for `using var client = ...`
