@@ -3,12 +3,14 @@ namespace AISuperBuild.Utilities
     public static class EnumUtils
     {
         /// <summary>
-        /// Whether the assistant page creates a new assistant or edits a stored one.
+        /// Whether the assistant page creates or edits an assistant, or a parameter profile.
         /// </summary>
         public enum PageMode
         {
             CreateAssistant,
-            EditAssistant
+            EditAssistant,
+            CreateConfiguration,
+            EditConfiguration
         }
     }
 }

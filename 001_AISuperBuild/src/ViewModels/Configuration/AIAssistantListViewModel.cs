@@ -198,6 +198,7 @@ namespace AISuperBuild.ViewModels.Configuration
             {
                 Navigate?.Invoke(typeof(ModelListViewModel), null);
             });
+            NavigateToParametersConfigCommand = new RelayCommand(_ => Navigate?.Invoke(typeof(ParametersConfigViewModel), null));
 
             UpdateDisplayList();
 
@@ -604,7 +605,7 @@ namespace AISuperBuild.ViewModels.Configuration
             DisplayAssistantList.Clear();
 
             // 2. Data Source
-            var sourceAssistants = _assistantService.GetAllAssistant();
+            IEnumerable<AIAssistantItem> sourceAssistants = _assistantService.GetAllAssistant();
 
             // 3. Sorting Logic
             if (!string.IsNullOrEmpty(_sortColumn))

@@ -135,6 +135,13 @@ namespace AISuperBuild.ViewModels.Configuration
 
         public ICommand ShowLoadConfigDialogCommand { get; }
 
+        private LoadConfigViewModel _loadConfigVM;
+        public LoadConfigViewModel LoadConfigVM
+        {
+            get => _loadConfigVM;
+            set => SetProperty(ref _loadConfigVM, value);
+        }
+
         public ICommand NavigateBackCommand { get; }
         public ObservableCollection<BreadcrumbItem> Breadcrumbs { get; } = new ObservableCollection<BreadcrumbItem>();
 
@@ -149,6 +156,16 @@ namespace AISuperBuild.ViewModels.Configuration
             // The breadcrumb uses this command. It navigates straight back with no unsaved-changes
             // prompt, unlike CancelCommand.
             NavigateBackCommand = new RelayCommand(_ => Navigate?.Invoke(typeof(AIAssistantListViewModel), null));
+            // The chosen parameter profile's settings fill the form; cancelling leaves it as it is.
+            ShowLoadConfigDialogCommand = new RelayCommand(_ =>
+            {
+                LoadConfigVM = new LoadConfigViewModel(_settingsService, profile =>
+                {
+                    IsLoadConfigDialogVisible = false;
+                    if (profile != null) CopyParameterProfileToViewModel(profile);
+                });
+                IsLoadConfigDialogVisible = true;
+            });
 
             ChunkStrategyModes = new ObservableCollection<string>
             {
@@ -236,6 +253,10 @@ namespace AISuperBuild.ViewModels.Configuration
                 case PageMode.CreateAssistant:
                     await SaveAssistantProfile();
                     break;
+                case PageMode.CreateConfiguration:
+                case PageMode.EditConfiguration:
+                    SaveParameterProfile();
+                    break;
             }
     }
 
@@ -263,6 +284,11 @@ namespace AISuperBuild.ViewModels.Configuration
             if (Assistant != null)
             {
                 assistantProfile.IsAvailable = Assistant.IsAvailable;
+            }
+            else
+            {
+                // A new assistant is available, like the item added to the service below.
+                assistantProfile.IsAvailable = true;
             }
 
             // If editing and the name has changed, remove the old entry.
@@ -384,11 +410,18 @@ namespace AISuperBuild.ViewModels.Configuration
 
                 Assistant = assistant;
             }
+            else if (parameter is ParameterProfileItem profileItem)
+            {
+                _currentMode = PageMode.EditConfiguration;
+                _originalProfileName = profileItem.Name;
+                CopyParameterProfileToViewModel(profileItem.OriginalProfile);
+                NewProfileName = profileItem.Name;
+            }
             else
             {
                 // Create mode starts from the default values, not from empty fields, so a new
                 // profile is complete even if nothing is changed.
-                _currentMode = PageMode.CreateAssistant;
+                _currentMode = parameter as string == "New Configuration" ? PageMode.CreateConfiguration : PageMode.CreateAssistant;
 
                 // ** RESET TO DEFAULTS, DON'T CLEAR **
                 this.RagIngestionResetToDefaults();
@@ -427,6 +460,11 @@ namespace AISuperBuild.ViewModels.Configuration
                 case PageMode.EditAssistant:
 
                     Breadcrumbs.Add(new BreadcrumbItem { DisplayName = "AI Assistant List", NavigationCommand = NavigateBackCommand });
+                    Breadcrumbs.Add(new BreadcrumbItem { DisplayName = Title });
+                    break;
+                case PageMode.CreateConfiguration:
+                case PageMode.EditConfiguration:
+                    Breadcrumbs.Add(new BreadcrumbItem { DisplayName = "Parameter Settings", NavigationCommand = new RelayCommand(_ => NavigateBack()) });
                     Breadcrumbs.Add(new BreadcrumbItem { DisplayName = Title });
                     break;
             }
@@ -468,6 +506,17 @@ namespace AISuperBuild.ViewModels.Configuration
                     IsConfigurationNameVisible = false;
                     IsCancelButtonVisible = true;
                     IsLoadFromConfigButtonVisible = true;
+                    break;
+                case PageMode.CreateConfiguration:
+                case PageMode.EditConfiguration:
+                    Title = _currentMode == PageMode.CreateConfiguration ? "New Configuration" : "Edit Configuration";
+                    BreadcrumbText = Title;
+                    ParametersTitle = "Basic Settings";
+                    PrimaryButtonText = _currentMode == PageMode.CreateConfiguration ? "Create" : "Save";
+                    IsAssistantSettingsVisible = false;
+                    IsConfigurationNameVisible = true;
+                    IsCancelButtonVisible = true;
+                    IsLoadFromConfigButtonVisible = false;
                     break;
             }
 
@@ -1173,12 +1222,72 @@ namespace AISuperBuild.ViewModels.Configuration
         private void NavigateBack()
         {
             
-            Navigate?.Invoke(typeof(AIAssistantListViewModel), null); // Navigate back
+            var isConfiguration = _currentMode is PageMode.CreateConfiguration or PageMode.EditConfiguration;
+            Navigate?.Invoke(isConfiguration ? typeof(ParametersConfigViewModel) : typeof(AIAssistantListViewModel), null); // Navigate back
         }
 
 
 
 
+
+        /// <summary>
+        /// A parameter profile has no model selections, query rewriting, use-all-files or
+        /// conversation history: those keep their values.
+        /// </summary>
+        private void CopyParameterProfileToViewModel(ParameterProfile profile)
+        {
+            ChunkStrategySelectedMode = profile.ChunkStrategySelectedMode == ChunkStrategyModes[1];
+            ChunkSizeValue = (int)profile.ChunkSizeValue;
+            IsAdvancedParsing = profile.IsAdvancedParsing;
+            KnowledgeBaseUsageSelectedMode = profile.KnowledgeBaseUsageSelectedMode == KnowledgeBaseOnlyMode;
+            RetrieverTopKValue = (int)profile.RetrieverTopKValue;
+            RerankerTopKValue = (int)profile.RerankerTopKValue;
+            RerankerThresholdValue = profile.RerankerThresholdValue;
+            SystemPromptText = profile.SystemPromptText;
+            MaxTokenValue = (int)profile.MaxTokenValue;
+            TemperatureValue = profile.TemperatureValue;
+            IsCollectMetricsEnabled = profile.IsCollectMetricsEnabled;
+            MaxNumReferencesValue = (int)profile.MaxNumReferencesValue;
+            ReferenceThresholdValue = profile.ReferenceThresholdValue;
+            StreamingBatchSizeValue = (int)profile.StreamingBatchSizeValue;
+            InputPromptSafetyThresholdValue = profile.InputPromptSafetyThresholdValue;
+        }
+
+        private const string KnowledgeBaseOnlyMode = "Knowledge Base Only";
+
+        /// <summary>
+        /// Writes the form as a parameter profile (replacing the edited one), then goes back to the list.
+        /// </summary>
+        private void SaveParameterProfile()
+        {
+            NewProfileName = NewProfileName.Trim();
+            IsProfileNameInvalid = string.IsNullOrWhiteSpace(NewProfileName);
+            if (IsProfileNameInvalid) return;
+
+            var profiles = _settingsService.LoadParameterProfiles();
+            if (_currentMode == PageMode.EditConfiguration) profiles.Remove(_originalProfileName);
+            profiles[NewProfileName] = new ParameterProfile
+            {
+                ChunkStrategySelectedMode = ChunkStrategyModes[ChunkStrategySelectedMode ? 1 : 0],
+                ChunkSizeValue = ChunkSizeValue,
+                IsAdvancedParsing = IsAdvancedParsing,
+                KnowledgeBaseUsageSelectedMode = KnowledgeBaseUsageSelectedMode ? KnowledgeBaseOnlyMode : "Hybrid",
+                RetrieverTopKValue = RetrieverTopKValue,
+                RerankerTopKValue = RerankerTopKValue,
+                RerankerThresholdValue = RerankerThresholdValue,
+                SystemPromptText = SystemPromptText,
+                MaxTokenValue = MaxTokenValue,
+                TemperatureValue = TemperatureValue,
+                IsCollectMetricsEnabled = IsCollectMetricsEnabled,
+                MaxNumReferencesValue = MaxNumReferencesValue,
+                ReferenceThresholdValue = ReferenceThresholdValue,
+                StreamingBatchSizeValue = StreamingBatchSizeValue,
+                InputPromptSafetyThresholdValue = InputPromptSafetyThresholdValue,
+                Date = DateTime.Now
+            };
+            _settingsService.SaveParameterProfiles(profiles);
+            NavigateBack();
+        }
 
         private void RagIngestionResetToDefaults()
         {
