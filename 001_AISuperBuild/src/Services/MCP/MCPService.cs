@@ -65,10 +65,7 @@ public class MCPService : IMCPService
         }
         catch (Exception ex)
         {
-            MessageBox.Show($"Failed to load initial data: {ex.Message}",
-                          "Initialization Error",
-                          MessageBoxButton.OK,
-                          MessageBoxImage.Error);
+            ShowError($"Failed to load initial data: {ex.Message}");
 
         }
     }
@@ -110,9 +107,15 @@ public class MCPService : IMCPService
         }
         catch (Exception ex)
         {
-            MessageBox.Show($"Failed to load MCP Agents: {ex.Message}", "Initialization Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            ShowError($"Failed to load MCP Agents: {ex.Message}");
         }
     }
+
+    /// <summary>
+    /// Kept apart so that the loading methods load no WPF until a load fails.
+    /// </summary>
+    private static void ShowError(string message) =>
+        MessageBox.Show(message, "Initialization Error", MessageBoxButton.OK, MessageBoxImage.Error);
 
     public List<MCPAgentItem> GetMCPAgentsList()
     {
