@@ -86,7 +86,7 @@ public class McpTests : IDisposable
     public async Task AgentsImportAddsMissingServersFirst()
     {
         await _mcp.InitializeAsync();
-        await _mcp.AddMCPServerAsync(new MCPServerItem(0, "fs", "npx", "old", "", ""));
+        await _mcp.AddMCPServerAsync(new MCPServerItem(0, "fs", "npx", "old", "", "TOKEN=1"));
         var json = """
             [{ "Name": "researcher", "Description": "d", "SystemPrompt": "p", "RelatedServers": [
                 { "Name": "FS", "Type": "Command", "Command": "npx", "Args": "new", "Url": "", "Env": "" },
@@ -96,7 +96,8 @@ public class McpTests : IDisposable
             """;
         Assert.Equal(2, await McpImportHelper.ImportMcpAgentsAsync(_mcp, json));
 
-        Assert.Equal("new", Server("fs").Args);
+        // The existing server takes the file's settings but keeps its environment (exports leave it empty).
+        Assert.Equal(("new", "TOKEN=1"), (Server("fs").Args, Server("fs").Env));
         Assert.Equal(new[] { Server("fs").Id, Server("time").Id }, Agent("researcher").ServerIds);
         Assert.Equal("fs, time", Agent("researcher").MCPServers);
         // A server the middleware refuses is left out; the agent comes without it.

@@ -56,7 +56,8 @@ namespace AISuperBuild.Helpers
                         existingServer.Command = serverDto.Command;
                         existingServer.Url = serverDto.Url;
                         existingServer.Args = serverDto.Args;
-                        existingServer.Env = serverDto.Env;
+                        // Exports leave Env empty, so an empty one keeps the stored variables.
+                        if (!string.IsNullOrEmpty(serverDto.Env)) existingServer.Env = serverDto.Env;
                         
                         try 
                         {
