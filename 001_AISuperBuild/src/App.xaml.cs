@@ -50,6 +50,15 @@ public partial class App : Application
         services.AddSingleton<SessionViewModel>();
         services.AddSingleton<ChatViewModel>();
 
+        // Models
+        services.AddSingleton<Services.ModelService.HuggingFaceTagService>();
+        services.AddSingleton<Services.ModelService.IModelService, Services.ModelService.ModelService>();
+        services.AddSingleton<Services.ModelService.IModelDownloadService, Services.ModelService.ModelDownloadService>();
+        services.AddSingleton<Services.Model.IModelUploadService, Services.Model.ModelUploadService>();
+        services.AddSingleton<Services.Model.IModelConversionService, Services.Model.ModelConversionService>();
+        services.AddSingleton<Services.Model.IModelPipelineService, Services.Model.ModelPipelineService>();
+        services.AddSingleton<AIModelManagerViewModel>();
+
         // Shell
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<NavigationViewModel>();
@@ -81,7 +90,9 @@ public partial class App : Application
 
         // Start tasks. Services that rebuild from the config (e.g. IModelService) must be resolved
         // before this line, so that they see the load.
+        _services.GetRequiredService<Services.ModelService.IModelService>();
         await _services.GetRequiredService<IConfigService>().LoadConfigAsync();
+        _services.GetRequiredService<AIModelManagerViewModel>();
         await _services.GetRequiredService<SessionViewModel>().LoadHistoryAsync();
         await _services.GetRequiredService<Services.MCP.IMCPService>().InitializeAsync();
     }

@@ -143,8 +143,7 @@ namespace AISuperBuild.Services.Model
                     {
                         await DispatchNextStep(job);
                     }
-                    // Completion is signalled even when a step failed through onError, since that
-                    // path throws nothing.
+                    // A job that failed through onError has already faulted its task.
                     job.CompletionSource?.TrySetResult(true); // Signal completion
                 }
                 catch (Exception)
@@ -202,6 +201,8 @@ namespace AISuperBuild.Services.Model
         {
             // A failed step frees the model name so it can be resubmitted; the remaining steps are
             // not dispatched.
+            job.Steps.Clear();
+            job.CompletionSource?.TrySetException(new InvalidOperationException(errorMessage));
             ReleaseJobLock(job, "failed");
             return Task.CompletedTask;
         }

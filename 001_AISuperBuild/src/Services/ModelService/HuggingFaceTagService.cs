@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AISuperBuild.Helpers;
+using Microsoft.Extensions.Configuration;
 
 namespace AISuperBuild.Services.ModelService
 {
@@ -17,9 +18,16 @@ namespace AISuperBuild.Services.ModelService
 
         private readonly string _cacheFilePath;
         private readonly HttpClient _httpClient;
+        private readonly string _huggingFaceUrl;
+        private readonly string _modelScopeUrl;
 
-        public HuggingFaceTagService()
+        /// <summary>
+        /// The API hosts come from AppSettings:HuggingFaceUrl and AppSettings:ModelScopeUrl.
+        /// </summary>
+        public HuggingFaceTagService(IConfiguration? configuration = null)
         {
+            _huggingFaceUrl = (configuration?["AppSettings:HuggingFaceUrl"] ?? "https://huggingface.co").TrimEnd('/');
+            _modelScopeUrl = (configuration?["AppSettings:ModelScopeUrl"] ?? "https://www.modelscope.cn").TrimEnd('/');
             _cacheFilePath = PathHelper.GetModelInfoPath();
             _httpClient = new HttpClient();
             _httpClient.DefaultRequestHeaders.Add("User-Agent", "AISuperBuild-App/1.0");
@@ -147,7 +155,7 @@ namespace AISuperBuild.Services.ModelService
         /// </summary>
         private async Task<List<string>> GetModelScopeTagsInternalAsync(string modelId)
         {
-            var apiUrl = $"https://www.modelscope.cn/api/v1/models/{modelId}";
+            var apiUrl = $"{_modelScopeUrl}/api/v1/models/{modelId}";
             var jsonString = await _httpClient.GetStringAsync(apiUrl);
             
             using var doc = JsonDocument.Parse(jsonString);
@@ -195,7 +203,7 @@ namespace AISuperBuild.Services.ModelService
         /// </summary>
         private async Task<List<string>> GetHuggingFaceTagsInternalAsync(string modelId)
         {
-            var apiUrl = $"https://huggingface.co/api/models/{modelId}";
+            var apiUrl = $"{_huggingFaceUrl}/api/models/{modelId}";
             var jsonString = await _httpClient.GetStringAsync(apiUrl);
             
             using var doc = JsonDocument.Parse(jsonString);

@@ -287,6 +287,7 @@ namespace AISuperBuild.ViewModels.Configuration
         {
             if (item == null) return;
             _modelService.RetryDownload(item);
+            _pipelineService.CreateDownloadJob(item);
         }
 
         private void Cancel(ModelItem? item)
@@ -348,7 +349,7 @@ namespace AISuperBuild.ViewModels.Configuration
             var confirmed = await _dialogService.ShowDialogAsync<ConfirmDialogViewModel, bool>(viewModel =>
             {
                 viewModel.Title = "Remove";
-                viewModel.Message = $"“{item.ModelInfo.FullName}“ will be removed from model list.";
+                viewModel.Message = $"“{item.ModelInfo.FullName}” will be removed from model list.";
                 viewModel.ConfirmText = "Delete";
             });
             if (!confirmed) return;
@@ -423,7 +424,7 @@ namespace AISuperBuild.ViewModels.Configuration
                 {
                     modelName = new DirectoryInfo(result.LocalPath).Name;
                 }
-                else if (result.Source == ConversionSource.HuggingFace || result.Source == ConversionSource.ModelScope && !string.IsNullOrEmpty(result.ModelId))
+                else if ((result.Source == ConversionSource.HuggingFace || result.Source == ConversionSource.ModelScope) && !string.IsNullOrEmpty(result.ModelId))
                 {
                     // Takes the segment after the last slash, so "org/name" yields "name"; Split
                     // always returns at least one element, so the fallback applies only to a null
