@@ -46,6 +46,10 @@ public partial class App : Application
         services.AddSingleton<Services.MCP.IMCPService, Services.MCP.MCPService>();
         Services.MCP.McpDataService.BaseUrl = configuration["AppSettings:McpMarketplaceUrl"] ?? Services.MCP.McpDataService.BaseUrl;
 
+        // Evaluation (002 service)
+        services.AddSingleton<Services.Evaluation.IEvaluationService, Services.Evaluation.GrpcEvaluationService>();
+        services.AddSingleton<Services.Evaluation.IEvaluationStorageService, Services.Evaluation.EvaluationStorageService>();
+
         // Chat
         services.AddSingleton<SessionViewModel>();
         services.AddSingleton<ChatViewModel>();

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using AISuperBuild.Helpers;
 using AISuperBuild.Models.Dialogs;
 using AISuperBuild.Services.Evaluation;
+using AISuperBuild.ViewModels.Configuration;
 using AISuperBuild.ViewModels.Dialogs;
 using AISuperBuildService;
 using ClosedXML.Excel;
@@ -138,6 +139,32 @@ public class EvaluationTests : IClassFixture<EvaluationServer>, IDisposable
         storage.DeleteEvaluation(first);
         Assert.Null(storage.GetEvaluationById(first));
         Assert.Equal(second, Assert.Single(storage.GetAllEvaluations()).Id);
+    }
+
+    [Fact]
+    public void DetailsPageShowsTheReportOfTheIdItIsOpenedWith()
+    {
+        var storage = new EvaluationStorageService();
+        string advanced = storage.SaveEvaluationResult("t", """
+            {"method":"advanced","score":70,"llm_score":80,"rag_score":60,"comment_index":3,"llm":"/hub/llm-a","embedding":"/hub/emb-a","reranker":"/hub/rr-a",
+             "qalist":[{"originQuestion":"Q1","answer_content":"A1","reference":"/kb/spec.txt","qa_score":90}]}
+            """, "d");
+        string simple = storage.SaveEvaluationResult("t", """{"method":"briveria","score":50,"rag_score":0,"comment_index":0,"qalist":[]}""", "");
+        Type? back = null;
+        var details = new EvaluationDetailsViewModel(storage) { Navigate = (t, _) => back = t };
+
+        details.OnNavigatedTo(advanced);
+        Assert.Equal(("Advanced", "llm-a", 70, 80, "60", EvaluationHelper.GetCommentTextByIndex(3)),
+            (details.MethodText, details.LlmModel, details.Score, details.LlmScore, details.RagScore, details.CommentText));
+        var row = Assert.Single(details.QaItems);
+        Assert.Equal((1, "Q1", "A1", "spec.txt", 90), (row.No, row.Query, row.Answer, row.Reference, row.QaScore));
+
+        var simpleDetails = new EvaluationDetailsViewModel(storage);
+        simpleDetails.OnNavigatedTo(simple);
+        Assert.Equal(("Simple", "--", "--"), (simpleDetails.MethodText, simpleDetails.RagScore, simpleDetails.CommentText));
+
+        details.NavigateBackCommand.Execute(null);
+        Assert.Equal(typeof(EvaluationViewModel), back);
     }
 
     [Fact]

@@ -21,6 +21,7 @@ public class ConfigurationMainViewModel : BaseViewModel
         new() { Name = "MCP Agents", ViewModelType = typeof(AgentManagementViewModel), IconStyleKey = "Icon.MCPAgents" },
         new() { Name = "MCP Servers", ViewModelType = typeof(MCPServerListViewModel), IconStyleKey = "Icon.MCPServers" },
         new() { Name = "MCP Marketplace", ViewModelType = typeof(MCPMarketplaceViewModel), IconStyleKey = "Icon.MCPMarketplace" },
+        new() { Name = "Evaluation", ViewModelType = typeof(EvaluationViewModel), IconStyleKey = "Icon.Evaluation" },
     };
 
     private readonly IServiceProvider _services;

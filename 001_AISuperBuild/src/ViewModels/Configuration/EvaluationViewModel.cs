@@ -433,7 +433,7 @@ public class EvaluationViewModel : BaseViewModel, INavigationAware, INavigationE
         if (!string.IsNullOrEmpty(request.OpenaiApiType))
         {
             var loadedFilePaths = _ragStateService.GetAllFiles()
-                .Where(f => f.Status == Models.RAGFileUploadStatus.Success && !string.IsNullOrWhiteSpace(f.Path))
+                .Where(f => f.Status == RAGFileStatus.Normal && !string.IsNullOrWhiteSpace(f.Path))
                 .Select(f => Path.Combine(f.Path, f.Name));
 
             request.Reference.Add(loadedFilePaths);
@@ -482,15 +482,13 @@ public class EvaluationViewModel : BaseViewModel, INavigationAware, INavigationE
                     EmbeddingModel = Path.GetFileName(dialogResult.SelectedEmbedding),
                     RerankerModel = Path.GetFileName(dialogResult.SelectedReranker),
                     Description = dialogResult.Description,
-                    EvaluationMethod = request.Method,
+                    EvaluationMethod = request.Method == "briveria" ? "Simple" : "Advanced",
                     Status = "Completed",
                     Score = progressResult.Score,
                     OnSelectionChanged = UpdateSelectionStatus
                 };
 
-                // The new report is put in front of the list without reloading from storage. Its
-                // EvaluationMethod is the lowercased request method, not the "Simple"/"Advanced"
-                // label used for loaded rows.
+                // The new report is put in front of the list without reloading from storage.
                 _allSourceItems.Insert(0, newItem);
                 UpdateDisplayList();
 
@@ -590,7 +588,7 @@ public class EvaluationViewModel : BaseViewModel, INavigationAware, INavigationE
         // exists only so the error path has a non-null target before the callback runs.
         ExportProgressViewModel progressVm = new()
         {
-            OnCancelRequested = () => _exportCts.Cancel()
+            OnCancelRequested = () => _exportCts?.Cancel()
         };
 
         await _dialogService.ShowDialogAsync<ExportProgressViewModel, ExportProgressResult>(vm =>
@@ -598,7 +596,7 @@ public class EvaluationViewModel : BaseViewModel, INavigationAware, INavigationE
             vm.StatusTitle = "Exporting...";
             vm.StatusMessage = "Preparing data...";
             vm.IsCancelable = true;
-            vm.OnCancelRequested = () => _exportCts.Cancel();
+            vm.OnCancelRequested = () => _exportCts?.Cancel();
             progressVm = vm;
 
             // The workbook is built on a pool thread so the progress dialog stays responsive.
@@ -649,30 +647,28 @@ public class EvaluationViewModel : BaseViewModel, INavigationAware, INavigationE
                 }
                 catch (OperationCanceledException)
                 {
-                    await _dialogService.ShowDialogAsync<MessageDialogViewModel, bool?>(m =>
+                    await System.Windows.Application.Current.Dispatcher.Invoke(() => _dialogService.ShowDialogAsync<MessageDialogViewModel, bool?>(m =>
                     {
                         m.Title = "Export Cancelled";
                         m.Message = "The export operation was cancelled.";
-                    });
+                    }));
                 }
                 catch (Exception ex)
                 {
                     // Here the progress dialog is closed before the error is shown. On a cancel it
                     // is left open and the cancellation message is shown on top of it.
-                    progressVm?.CloseDialog(new ExportProgressResult { IsCancelled = true });
+                    System.Windows.Application.Current.Dispatcher.Invoke(() => progressVm?.CloseDialog(new ExportProgressResult { IsCancelled = true }));
 
-                    await _dialogService.ShowDialogAsync<WarningDialogViewModel, bool>(o =>
+                    await System.Windows.Application.Current.Dispatcher.Invoke(() => _dialogService.ShowDialogAsync<WarningDialogViewModel, bool>(o =>
                     {
                         o.Title = "Error";
                         o.Message = "Export failed: " + ex.Message;
                         o.PrimaryButtonText = "OK";
-                    });
+                    }));
                 }
                 finally
                 {
-                    // This runs whether the export succeeds, is cancelled or fails. Once the
-                    // source is disposed and cleared, a cancel click that arrives later calls
-                    // Cancel through the captured field while it is null.
+                    // This runs whether the export succeeds, is cancelled or fails.
                     _exportCts?.Dispose();
                     _exportCts = null;
                 }
