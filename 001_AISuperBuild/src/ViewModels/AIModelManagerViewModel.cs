@@ -36,6 +36,9 @@ namespace AISuperBuild.ViewModels
         private const int MAX_RETRIES = 5;
         private const int RETRY_INTERVAL_MS = 2000;
 
+        /// <summary>The UI thread's context the view model was created on; null without a UI (as in tests).</summary>
+        private readonly SynchronizationContext? _uiContext = SynchronizationContext.Current;
+
         /// <summary>
         /// The collection of model configurations displayed in the UI.
         /// </summary>
@@ -148,7 +151,7 @@ namespace AISuperBuild.ViewModels
             var lastSelectedAssistant = await _settingsService.GetCurAssistantConfigAsync();
 
             // Must dispatch to UI thread to update the UI-bound collection
-            Application.Current.Dispatcher.Invoke(() =>
+            Action fill = () =>
             {
                 AvailableConfigurations.Clear();
 
@@ -170,7 +173,8 @@ namespace AISuperBuild.ViewModels
                     SelectedConfiguration = AvailableConfigurations.FirstOrDefault(c => c.DisplayName == lastSelectedAssistant) ??
                    AvailableConfigurations.FirstOrDefault();
                 
-            });
+            };
+            if (_uiContext == null) fill(); else _uiContext.Send(_ => fill(), null);
 
             // Only the model service's list of models to keep is updated here; no backend switch
             // happens during loading.

@@ -34,6 +34,9 @@ namespace AISuperBuild.Services.ModelService
         /// <summary>ModelName set of models that have a loaded ServingEngine.</summary>
         private HashSet<string> _activeModelNames = new();
 
+        /// <summary>The UI thread's context the service was created on; null without a UI (as in tests).</summary>
+        private readonly SynchronizationContext? _uiContext = SynchronizationContext.Current;
+
         /// <summary>Raised when the set of active (runtime-loaded) models changes.</summary>
         public event Action? ActiveModelsChanged;
 
@@ -154,7 +157,7 @@ namespace AISuperBuild.Services.ModelService
 
                 // TypeTags is changed on the dispatcher thread. Entries are added without
                 // duplicates.
-                Application.Current.Dispatcher.Invoke(() =>
+                OnUiThread(() =>
                 {
                     item.TypeTags.Clear();
                     foreach (var t in tags)
@@ -430,13 +433,18 @@ namespace AISuperBuild.Services.ModelService
 
                 if (tags != null && tags.Count > 0 && !tags.Contains("Error") && !tags.Contains("Unknown"))
                 {
-                    Application.Current.Dispatcher.Invoke(() => {
+                    OnUiThread(() => {
                         item.TypeTags.Clear();
                         foreach (var t in tags) item.TypeTags.Add(t);
                     });
                 }
             }
             catch (Exception) { }
+        }
+
+        private void OnUiThread(Action action)
+        {
+            if (_uiContext == null) action(); else _uiContext.Send(_ => action(), null);
         }
 
         #endregion
