@@ -54,6 +54,11 @@ public partial class App : Application
         services.AddSingleton<SessionViewModel>();
         services.AddSingleton<ChatViewModel>();
 
+        // Import / export, first-run setup
+        services.AddSingleton<Services.IImportExecutionService, Services.ImportExecutionService>();
+        services.AddSingleton<Services.IExportExecutionService, Services.ExportExecutionService>();
+        services.AddSingleton<Services.IImportWorkflowService, Services.ImportWorkflowService>();
+
         // Models
         services.AddSingleton<Services.ModelService.HuggingFaceTagService>();
         services.AddSingleton<Services.ModelService.IModelService, Services.ModelService.ModelService>();

@@ -1,5 +1,8 @@
 using AISuperBuild.Commands;
 using AISuperBuild.Models;
+using AISuperBuild.Services;
+using AISuperBuild.Services.Dialog;
+using AISuperBuild.ViewModels.Dialogs;
 using AISuperBuild.ViewModels.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows.Input;
@@ -32,6 +35,8 @@ public class ConfigurationMainViewModel : BaseViewModel
     {
         _services = services;
         BackCommand = new RelayCommand(_ => navigation.GoToChat());
+        ImportCommand = new RelayCommand(async _ => await services.GetRequiredService<IImportWorkflowService>().StartImportProcessAsync(false));
+        ExportCommand = new RelayCommand(async _ => await services.GetRequiredService<IDialogService>().ShowDialogAsync<ExportWizardViewModel, bool>(vm => vm.InitializeCounts()));
         SelectedNavigationItem = NavigationItems.FirstOrDefault();
     }
 
@@ -59,6 +64,12 @@ public class ConfigurationMainViewModel : BaseViewModel
     }
 
     public ICommand BackCommand { get; }
+
+    /// <summary>
+    /// The Import / Export menu: the import wizard on a package the user picks, and the export wizard.
+    /// </summary>
+    public ICommand ImportCommand { get; }
+    public ICommand ExportCommand { get; }
 
     /// <summary>
     /// Shows a fresh page of the given type (its services from the container), disposing the page
