@@ -1,6 +1,8 @@
+using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
 using AISuperBuild.Services.Dialog;
+using AISuperBuild.ViewModels.Dialogs;
 using Xunit;
 
 namespace AISuperBuild.Tests;
@@ -8,16 +10,20 @@ namespace AISuperBuild.Tests;
 public class DialogTests
 {
     [Fact]
-    public void DialogViewModelsResolveToTheirViews()
+    public void EveryDialogViewModelResolvesToAView()
     {
-        // Type names read from the built assembly's metadata, so no WPF type is loaded.
-        using var pe = new PEReader(File.OpenRead(typeof(DialogService).Assembly.Location));
+        var assembly = typeof(DialogService).Assembly;
+        // View names come from the assembly's metadata and view models from the types that load, so no WPF type is loaded.
+        using var pe = new PEReader(File.OpenRead(assembly.Location));
         var md = pe.GetMetadataReader();
-        var types = md.TypeDefinitions.Select(md.GetTypeDefinition).Select(t => md.GetString(t.Namespace) + "." + md.GetString(t.Name)).ToHashSet();
-        string? View(string vm) => DialogService.FindViewName("AISuperBuild.ViewModels.Dialogs." + vm + "ViewModel", types.Contains);
+        var names = md.TypeDefinitions.Select(md.GetTypeDefinition).Select(t => md.GetString(t.Namespace) + "." + md.GetString(t.Name)).ToHashSet();
+        Type?[] types;
+        try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
+        var dialogs = types.Where(t => t is { IsAbstract: false, BaseType.IsGenericType: true } && t.BaseType.GetGenericTypeDefinition() == typeof(DialogViewModelBase<>)
+            && t != typeof(ConfirmYDialogViewModel)).ToList(); // ConfirmY: no caller, no view
 
-        foreach (var name in new[] { "WarningDialog", "MessageDialog", "InfoDialog", "EditorDialog", "AlertDialog", "AlertYNDialog", "ConfirmDialog" })
-            Assert.Equal("AISuperBuild.Views.Dialogs." + name, View(name));
-        Assert.Equal("AISuperBuild.Views.Configuration.CancelCheckView", View("CancelCheck"));
+        Assert.Contains(typeof(WarningDialogViewModel), dialogs);
+        Assert.All(dialogs, t => Assert.NotNull(DialogService.FindViewName(t!.FullName!, names.Contains)));
+        Assert.Equal("AISuperBuild.Views.Configuration.CancelCheckView", DialogService.FindViewName(typeof(CancelCheckViewModel).FullName!, names.Contains));
     }
 }
