@@ -1,7 +1,12 @@
+using System.Diagnostics;
+using AISuperBuild.Helpers;
 using AISuperBuild.Models;
 using AISuperBuild.Services.Configuration;
 using AISuperBuild.Services.Model;
 using AISuperBuild.Services.ModelService;
+using AISuperBuild.ViewModels;
+using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace AISuperBuild.Tests;
@@ -15,12 +20,13 @@ public class ModelTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("aisb-home").FullName;
     private readonly string? _oldHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    private readonly MiddlewareStub _middleware = new("Phi-chat-int4", "bge-small-embed", "bge-reranker-small");
+    private readonly MiddlewareStub _middleware = new("Phi-chat-int4", "Qwen-chat-int4", "bge-small-embed", "bge-reranker-small");
     private readonly ConfigService _config;
     private readonly ModelService _models;
     private readonly ModelDownloadService _download;
     private readonly ModelUploadService _upload;
     private readonly ModelPipelineService _pipeline;
+    private readonly ModelConversionService _conversion;
 
     public ModelTests()
     {
@@ -30,7 +36,8 @@ public class ModelTests : IDisposable
         _models = new ModelService(_config, _middleware.Client, new HuggingFaceTagService());
         _download = new ModelDownloadService(_middleware.Client, _config);
         _upload = new ModelUploadService(_middleware.Client);
-        _pipeline = new ModelPipelineService(_download, new ModelConversionService(_middleware.Client), _upload, _config);
+        _conversion = new ModelConversionService(_middleware.Client);
+        _pipeline = new ModelPipelineService(_download, _conversion, _upload, _config);
     }
 
     public void Dispose()
@@ -38,6 +45,13 @@ public class ModelTests : IDisposable
         _middleware.Dispose();
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldHome);
         Directory.Delete(_home, true);
+    }
+
+    private string Folder(string parent, string name, string? readme = null)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(parent, name)).FullName;
+        if (readme != null) File.WriteAllText(Path.Combine(dir, "README.md"), readme);
+        return dir;
     }
 
     private ModelItem Model(string name) => _models.GetAllModels().Single(m => m.ModelInfo.FullName == name);
@@ -65,5 +79,124 @@ public class ModelTests : IDisposable
         await _config.LoadConfigAsync();
         Assert.Equal(ModelStatus.Available, Model("Phi-chat-int4").Status);
         Assert.Equal(ModelStatus.Download, Model("bge-small-embed").Status);
+    }
+
+    [Fact]
+    public async Task UploadCopiesALocalFolderIntoTheHub()
+    {
+        await _config.LoadConfigAsync();
+        var folder = Folder(_home, "my-model", "model_type: chat_model");
+        var item = _models.CreatePlaceholderModel("my-model", "chat_model");
+        Assert.Equal(ModelStatus.ReadyForUploading, item.Status);
+
+        await _pipeline.CreateUploadJob(item, folder, "chat_model", moveDirectory: false);
+
+        Assert.Equal(ModelStatus.Available, item.Status);
+        Assert.True(File.Exists(Path.Combine(_middleware.ModelHub, "my-model", "README.md")));
+        Assert.True(Directory.Exists(folder));
+        // The middleware now lists it, so the row survives the next refresh.
+        await _config.LoadConfigAsync();
+        Assert.Equal(ModelStatus.Available, Model("my-model").Status);
+    }
+
+    [Fact]
+    public async Task AFailedStepEndsTheJob()
+    {
+        var uploads = new List<ModelStatus>();
+        _upload.UploadStatusChanged += (_, s) => uploads.Add(s);
+        string? error = null;
+        _conversion.ConversionStatusChanged += (_, s, m) => error ??= s == ModelStatus.ConvertFailed ? m : null;
+        await _config.LoadConfigAsync();
+        var empty = Folder(_home, "empty-model");
+        var item = _models.CreatePlaceholderModel("empty-model", "chat_model");
+
+        _pipeline.CreateLocalConversionJob(item, empty, "chat_model", "--weight-format int4");
+        // Jobs run one after another: once a later job is done, the failed one is over.
+        var missing = _models.CreatePlaceholderModel("missing-model", "chat_model");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _pipeline.CreateUploadJob(missing, Path.Combine(_home, "missing-model"), "chat_model", false));
+
+        Assert.Contains("empty", error);
+        Assert.Equal(new[] { ModelStatus.Uploading, ModelStatus.UploadFailed }, uploads);
+        Assert.NotEqual(ModelStatus.Available, item.Status);
+        Assert.False(Directory.Exists(Path.Combine(_middleware.ModelHub, "empty-model")));
+    }
+
+    [Fact]
+    public async Task DeleteRemovesTheModelFromTheHub()
+    {
+        Folder(_middleware.ModelHub, "Phi-chat-int4");
+        Folder(_middleware.ModelHub, "own-model");
+        await _config.LoadConfigAsync();
+        Assert.Equal(ModelStatus.Available, Model("Phi-chat-int4").Status);
+
+        await _models.RemoveModelAsync(Model("Phi-chat-int4"));
+        await _models.RemoveModelAsync(Model("own-model"));
+
+        // A configured model can be downloaded again; an uploaded one leaves the list.
+        Assert.False(Directory.Exists(Path.Combine(_middleware.ModelHub, "Phi-chat-int4")));
+        Assert.Equal(ModelStatus.Download, Model("Phi-chat-int4").Status);
+        Assert.DoesNotContain(_models.GetAllModels(), m => m.ModelInfo.FullName == "own-model");
+        await Assert.ThrowsAnyAsync<Exception>(() => _models.RemoveModelAsync(Model("bge-small-embed")));
+    }
+
+    [Fact]
+    public async Task TagsComeFromTheModelApisThenTheReadme()
+    {
+        var url = MiddlewareStub.FreeUrl();
+        using var hub = Process.Start(new ProcessStartInfo("dotnet", $"ModelHubApi.dll --urls {url} --Logging:LogLevel:Default=Warning")
+        { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
+        try
+        {
+            var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            { ["AppSettings:HuggingFaceUrl"] = url, ["AppSettings:ModelScopeUrl"] = url }).Build();
+            var tags = new HuggingFaceTagService(settings);
+            using var http = new HttpClient();
+            await WaitFor(() => { try { return http.GetAsync(url + "/api/models/x").Result != null; } catch (AggregateException) { return false; } });
+
+            Assert.Equal(new[] { "Text-to-Text" }, await tags.GetTagsAsync("https://huggingface.co/Qwen/Qwen2.5-7B-Instruct"));
+            Assert.Equal(new[] { "Embedding" }, await tags.GetTagsAsync("https://www.modelscope.cn/models/BAAI/bge-reranker-base"));
+            // Answers are cached in model_info.json for the next start.
+            Assert.True(new HuggingFaceTagService().TryGetTagsFromCache("https://huggingface.co/Qwen/Qwen2.5-7B-Instruct", "", out var cached));
+            Assert.Equal(new[] { "Text-to-Text" }, cached);
+        }
+        finally { hub.Kill(true); }
+
+        // Models without a hub link: the pipeline_tag of the README's front matter in their folder.
+        Folder(_middleware.ModelHub, "Phi-chat-int4", "---\nlicense: mit\npipeline_tag: image-text-to-text\n---\n# Phi");
+        await _config.LoadConfigAsync();
+        await WaitFor(() => Model("Phi-chat-int4").TypeTags.Contains("Image-Text-to-Text"));
+        await WaitFor(() => Model("bge-small-embed").TypeTags.Count > 0);
+        Assert.Equal(new[] { "Unknown / Local" }, Model("bge-small-embed").TypeTags);
+    }
+
+    [Fact]
+    public async Task SwitchingTheProfileSendsItsModelsAndParametersToTheMiddleware()
+    {
+        foreach (var m in new[] { "Qwen-chat-int4", "bge-small-embed", "bge-reranker-small" }) Folder(_middleware.ModelHub, m);
+        File.WriteAllText(PathHelper.GetAssistantsConfigPath(), new JObject
+        {
+            ["Default"] = new JObject { ["LlmSelection"] = "Phi-chat-int4", ["IsAvailable"] = true },
+            ["Mine"] = new JObject
+            {
+                ["LlmSelection"] = "Qwen-chat-int4", ["EmbeddingSelection"] = "bge-small-embed", ["RerankerSelection"] = "bge-reranker-small",
+                ["temperature"] = 0.5, ["max_token"] = 512, ["IsAvailable"] = true
+            }
+        }.ToString());
+        File.WriteAllText(PathHelper.GetCurrentAssistantModeConfigPath(), "{\"cur_assistant\": \"Default\"}");
+        var vm = new AIModelManagerViewModel(_middleware.Client, _models, new ConfigUpdateService(), new SettingsService(_config), null!);
+        await vm.LoadConfigurationsAsync();
+        Assert.Equal(new[] { "Default", "Mine" }, vm.AvailableConfigurations.Select(c => c.DisplayName));
+        var done = new TaskCompletionSource();
+        vm.LoadingStateChanged += (busy, _) => { if (!busy) done.TrySetResult(); };
+
+        vm.SelectedConfiguration = vm.AvailableConfigurations[1];
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        var active = JObject.Parse(await _middleware.Client.GetConfigAsync())["ActiveAssistant"]!;
+        Assert.Contains("Qwen-chat-int4", active["models"]!.Select(m => (string?)m["full_name"]));
+        Assert.Equal((0.5, 512), ((double)active["temperature"]!, (int)active["max_token"]!));
+        Assert.Equal("ready", await _middleware.Client.CheckPyllmStatusAsync());
+        Assert.Equal("Mine", (string?)JObject.Parse(File.ReadAllText(PathHelper.GetCurrentAssistantModeConfigPath()))["cur_assistant"]);
+        Assert.True(_models.IsModelActive("Qwen-chat-int4"));
     }
 }
