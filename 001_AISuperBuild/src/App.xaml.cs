@@ -104,6 +104,21 @@ public partial class App : Application
         _services.GetRequiredService<AIModelManagerViewModel>();
         await _services.GetRequiredService<SessionViewModel>().LoadHistoryAsync();
         await _services.GetRequiredService<Services.MCP.IMCPService>().InitializeAsync();
+
+        // First run: when the middleware's config requires models its model hub lacks, the setup
+        // dialog gets them (download or package import); what a setup-mode import staged is applied
+        // once they are in place.
+        var config = _services.GetRequiredService<IConfigService>();
+        if (config.AppConfig is not { } appConfig) return;
+        var missing = appConfig.ActiveAssistant?.Models?.Where(m => !System.IO.Directory.Exists(System.IO.Path.Combine(appConfig.LocalModelHub, m.FullName))).ToList() ?? new();
+        if (missing.Count > 0)
+        {
+            var ready = await _services.GetRequiredService<IDialogService>().ShowDialogAsync<ViewModels.Dialogs.OneTimeSetupDialogViewModel, bool?>(
+                vm => vm.Initialize(missing, appConfig.LocalModelHub, requireLicense: true));
+            if (ready != true) return;
+            await config.LoadConfigAsync();
+        }
+        await _services.GetRequiredService<Services.IImportExecutionService>().ApplyPendingAsync();
     }
 
     protected override void OnExit(ExitEventArgs e)
