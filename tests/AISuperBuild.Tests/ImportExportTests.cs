@@ -123,6 +123,25 @@ public class ImportExportTests : IDisposable
         await Until(() => dst.Indexed(dst.KbCopy));
     }
 
+    private sealed class SyncProgress(Action<(string, int)> report) : IProgress<(string, int)>
+    {
+        public void Report((string, int) value) => report(value);
+    }
+
+    [Fact]
+    public async Task ACancelledExportLeavesNoFile()
+    {
+        using var side = new Side();
+        File.WriteAllText(PathHelper.GetAssistantsConfigPath(), "{}");
+        string zip = Path.Combine(side.Home, "backup.zip");
+        using var cts = new CancellationTokenSource();
+        var progress = new SyncProgress(r => { if (r.Item1.StartsWith("Creating package")) cts.Cancel(); });
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => side.Export.ExecuteExportAsync(new ExportOptionsResult { IncludeAssistants = true }, zip, progress, cts.Token));
+        Assert.False(File.Exists(zip));
+        Assert.Empty(Directory.GetFileSystemEntries(Path.GetTempPath(), "AISuperBuild_Export_*"));
+    }
+
     [Fact]
     public async Task AFailedImportRollsBack()
     {
