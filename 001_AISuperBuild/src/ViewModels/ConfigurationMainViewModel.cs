@@ -20,6 +20,7 @@ public class ConfigurationMainViewModel : BaseViewModel
     public static readonly List<NavigationItem> Pages = new()
     {
         new() { Name = "Configuration", ViewModelType = typeof(ConfigInfoViewModel), IconStyleKey = "Icon.Configuration" },
+        new() { Name = "AI Assistants", ViewModelType = typeof(AIAssistantListViewModel), IconStyleKey = "Icon.Assistants" },
         new() { Name = "Knowledge Base", ViewModelType = typeof(KnowledgebaseViewModel), IconStyleKey = "Icon.KnowledgeBase" },
         new() { Name = "MCP Agents", ViewModelType = typeof(AgentManagementViewModel), IconStyleKey = "Icon.MCPAgents" },
         new() { Name = "MCP Servers", ViewModelType = typeof(MCPServerListViewModel), IconStyleKey = "Icon.MCPServers" },
