@@ -158,6 +158,7 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
         ExportCommand = new RelayCommand(async _ => await ExportAgentConfigAsync(), CanExportAgentConfig);
         NavigateToMCPServerListCommand = new RelayCommand(_ => Navigate?.Invoke(typeof(MCPServerListViewModel), null));
         NavigateToMCPMarketplaceCommand = new RelayCommand(_ => Navigate?.Invoke(typeof(MCPMarketplaceViewModel), null));
+        NavigateToParametersConfigCommand = new RelayCommand(_ => Navigate?.Invoke(typeof(ParametersConfigViewModel), null));
         SortCommand = new RelayCommand(ExecuteSort);
         HideColumnCommand = new RelayCommand(ExecuteHideColumn);
         UpdateDisplayList();
