@@ -21,6 +21,7 @@ public class ConfigurationMainViewModel : BaseViewModel
     {
         new() { Name = "Configuration", ViewModelType = typeof(ConfigInfoViewModel), IconStyleKey = "Icon.Configuration" },
         new() { Name = "AI Assistants", ViewModelType = typeof(AIAssistantListViewModel), IconStyleKey = "Icon.Assistants" },
+        new() { Name = "Models", ViewModelType = typeof(ModelListViewModel), IconStyleKey = "Icon.Models" },
         new() { Name = "Knowledge Base", ViewModelType = typeof(KnowledgebaseViewModel), IconStyleKey = "Icon.KnowledgeBase" },
         new() { Name = "MCP Agents", ViewModelType = typeof(AgentManagementViewModel), IconStyleKey = "Icon.MCPAgents" },
         new() { Name = "MCP Servers", ViewModelType = typeof(MCPServerListViewModel), IconStyleKey = "Icon.MCPServers" },
