@@ -143,7 +143,7 @@ public class ModelTests : IDisposable
     public async Task TagsComeFromTheModelApisThenTheReadme()
     {
         var url = MiddlewareStub.FreeUrl();
-        using var hub = Process.Start(new ProcessStartInfo("dotnet", $"ModelHubApi.dll --urls {url} --Logging:LogLevel:Default=Warning")
+        using var hub = Process.Start(new ProcessStartInfo("dotnet", $"ModelHubApi.dll --urls {url} --Kestrel:EndpointDefaults:Protocols=Http1 --Logging:LogLevel:Default=Warning")
         { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
         try
         {
