@@ -116,6 +116,23 @@ public class CoreTests : IDisposable
         var created = await new SettingsService(config).LoadOrCreateAssistantProfilesAsync();
         var profile = Assert.Single(created, p => p.Key == "Phi-chat-int4").Value;
         Assert.Equal(("Phi-chat-int4", "bge-small-embed", "bge-reranker-small"), (profile.LlmSelection, profile.EmbeddingSelection, profile.RerankerSelection));
+
+        // The config-info page shows that config and its model list, and saves what it shows.
+        var saved = Path.Combine(_home, "config.json");
+        using var page = new ConfigInfoViewModel(config, new SaveTo(saved));
+        Assert.Equal(3, page.AllModels.Count);
+        page.SaveConfigCommand.Execute(null);
+        Assert.Equal(page.ConfigText, File.ReadAllText(saved));
+        Assert.Equal(middleware.ModelHub, (string)JObject.Parse(page.ConfigText)["local_model_hub"]!);
+    }
+
+    private sealed class SaveTo(string path) : IFileDialogService
+    {
+        public void SaveFile(string title, string defaultFileName, string content) => File.WriteAllText(path, content);
+        public string? GetSaveFilePath(string title, string defaultFileName, string filter) => path;
+        public string? OpenFileDialog(string title, string filter) => null;
+        public string? OpenFolderDialog(string title) => null;
+        public string? FileDialog_ImportUserConfig(string title, string filter) => null;
     }
 
     [Fact]

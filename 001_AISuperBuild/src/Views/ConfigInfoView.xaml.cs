@@ -6,7 +6,6 @@ namespace AISuperBuild.Views
     {
         public ConfigInfoView()
         {
-            // Loads the XAML layout, which is currently an empty Grid.
             InitializeComponent();
         }
     }
