@@ -30,8 +30,9 @@ public class ChatViewModel : BaseViewModel
     private bool _isGenerating;
     private string _prompt = "";
 
-    public ChatViewModel(IClient client, SessionViewModel sessionVM, IConfigService configService, IFileDialogService fileDialogService)
+    public ChatViewModel(IClient client, SessionViewModel sessionVM, IConfigService configService, IFileDialogService fileDialogService, AIModelManagerViewModel? modelManager = null)
     {
+        ModelManager = modelManager;
         _client = client;
         _configService = configService;
         _fileDialogService = fileDialogService;
@@ -45,6 +46,9 @@ public class ChatViewModel : BaseViewModel
         RemoveFileCommand = new RelayCommand(p => AttachedFiles.Remove(p as string));
         ToggleImagePanelCommand = new RelayCommand(_ => IsImagePanelOpen = !IsImagePanelOpen);
     }
+
+    /// <summary>The assistant profile picker shown beside the input.</summary>
+    public AIModelManagerViewModel? ModelManager { get; }
 
     public SessionViewModel SessionVM { get; }
 
