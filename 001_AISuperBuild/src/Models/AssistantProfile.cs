@@ -56,7 +56,7 @@ public class AssistantProfile
     public DateTime Date { get; set; }
 
     /// <summary>
-    /// False when missing from the file, which hides the assistant from the picker.
+    /// A new assistant is available; false hides it from the picker.
     /// </summary>
-    public bool IsAvailable { get; set; }
+    public bool IsAvailable { get; set; } = true;
 }

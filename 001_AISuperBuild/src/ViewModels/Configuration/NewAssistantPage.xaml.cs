@@ -285,11 +285,6 @@ namespace AISuperBuild.ViewModels.Configuration
             {
                 assistantProfile.IsAvailable = Assistant.IsAvailable;
             }
-            else
-            {
-                // A new assistant is available, like the item added to the service below.
-                assistantProfile.IsAvailable = true;
-            }
 
             // If editing and the name has changed, remove the old entry.
             if (_currentMode == PageMode.EditAssistant && _originalProfileName != NewProfileName)
