@@ -15,10 +15,8 @@ namespace AISuperBuild.Tests;
 /// a temp %APPDATA% (no middleware needed: models are chosen by name).
 /// </summary>
 [Collection("AppData")]
-public class AssistantTests : IDisposable
+public class AssistantTests : AppDataTest
 {
-    private readonly string _home = Directory.CreateTempSubdirectory("aisb-asst").FullName;
-    private readonly string? _oldHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly SettingsService _settings;
     private readonly AIAssistantService _assistants;
     private readonly ModelService _models;
@@ -26,18 +24,11 @@ public class AssistantTests : IDisposable
 
     public AssistantTests()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
         var config = new ConfigService(new Services.ClientService.GrpcClientService(new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["AppSettings:IntelGrpcUrl"] = MiddlewareStub.FreeUrl() }).Build()));
         _settings = new SettingsService(config);
         _assistants = new AIAssistantService(_settings);
         _models = new ModelService(config, null!, new HuggingFaceTagService());
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldHome);
-        Directory.Delete(_home, true);
     }
 
     private NewAssistantViewModel Page(object? parameter)

@@ -20,19 +20,24 @@ namespace AISuperBuild.Tests;
 [CollectionDefinition("AppData", DisableParallelization = true)]
 public class AppDataCollection { }
 
-[Collection("AppData")]
-public class CoreTests : IDisposable
+/// <summary>%APPDATA% points at a fresh temp folder while each test runs.</summary>
+public abstract class AppDataTest : IDisposable
 {
-    private readonly string _home = Directory.CreateTempSubdirectory("aisb-home").FullName;
+    protected readonly string _home = Directory.CreateTempSubdirectory("aisb-home").FullName;
     private readonly string? _oldHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
-    public CoreTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
+    protected AppDataTest() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldHome);
         Directory.Delete(_home, true);
     }
+}
+
+[Collection("AppData")]
+public class CoreTests : AppDataTest
+{
 
     /// <summary>A client for a port nothing listens on: the middleware is unreachable.</summary>
     private static ConfigService OfflineConfig() => new(new Services.ClientService.GrpcClientService(new ConfigurationBuilder()

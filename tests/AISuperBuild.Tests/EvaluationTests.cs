@@ -45,23 +45,11 @@ public sealed class EvaluationServer : IDisposable
 }
 
 [Collection("AppData")]
-public class EvaluationTests : IClassFixture<EvaluationServer>, IDisposable
+public class EvaluationTests : AppDataTest, IClassFixture<EvaluationServer>
 {
     private readonly EvaluationServer _server;
-    private readonly string _home = Directory.CreateTempSubdirectory("aisb-eval").FullName;
-    private readonly string? _oldHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
-    public EvaluationTests(EvaluationServer server)
-    {
-        _server = server;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldHome);
-        Directory.Delete(_home, true);
-    }
+    public EvaluationTests(EvaluationServer server) => _server = server;
 
     /// <summary>An advanced request over a QA file of <paramref name="count"/> questions on one reference file.</summary>
     private EvaluateProcessRequest Request(int count)

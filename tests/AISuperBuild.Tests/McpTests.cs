@@ -16,25 +16,21 @@ namespace AISuperBuild.Tests;
 /// and the middleware and web API stand-ins. The local enabled-agents file goes to a temp %APPDATA%.
 /// </summary>
 [Collection("AppData")]
-public class McpTests : IDisposable
+public class McpTests : AppDataTest
 {
-    private readonly string _home = Directory.CreateTempSubdirectory("aisb-home").FullName;
-    private readonly string? _oldHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly MiddlewareStub _middleware;
     private readonly MCPService _mcp;
 
     public McpTests()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
         _middleware = new MiddlewareStub();
         _mcp = new MCPService(_middleware.Client);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _middleware.Dispose();
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldHome);
-        Directory.Delete(_home, true);
+        base.Dispose();
     }
 
     private MCPServerItem Server(string name) => _mcp.GetMCPServersList().Single(s => s.Name == name);

@@ -16,10 +16,8 @@ namespace AISuperBuild.Tests;
 /// folder into its hub, as the real one downloads them.
 /// </summary>
 [Collection("AppData")]
-public class ModelTests : IDisposable
+public class ModelTests : AppDataTest
 {
-    private readonly string _home = Directory.CreateTempSubdirectory("aisb-home").FullName;
-    private readonly string? _oldHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly MiddlewareStub _middleware = new("Phi-chat-int4", "Qwen-chat-int4", "bge-small-embed", "bge-reranker-small");
     private readonly ConfigService _config;
     private readonly ModelService _models;
@@ -30,7 +28,6 @@ public class ModelTests : IDisposable
 
     public ModelTests()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _home);
         File.WriteAllText(Path.Combine(_middleware.Source, "Phi-chat-int4", "model.bin"), "weights");
         _config = new ConfigService(_middleware.Client);
         _models = new ModelService(_config, _middleware.Client, new HuggingFaceTagService());
@@ -40,11 +37,10 @@ public class ModelTests : IDisposable
         _pipeline = new ModelPipelineService(_download, _conversion, _upload, _config);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _middleware.Dispose();
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldHome);
-        Directory.Delete(_home, true);
+        base.Dispose();
     }
 
     private string Folder(string parent, string name, string? readme = null)
