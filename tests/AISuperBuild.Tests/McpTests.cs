@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using AISuperBuild.Helpers;
 using AISuperBuild.Models;
 using AISuperBuild.Services.Configuration;
@@ -104,20 +103,10 @@ public class McpTests : AppDataTest
     [Fact]
     public async Task MarketplaceListsHostedServersAndInstallAddsKeyIdServer()
     {
-        var url = MiddlewareStub.FreeUrl();
-        using var hub = Process.Start(new ProcessStartInfo("dotnet", $"ModelHubApi.dll --urls {url} --Kestrel:EndpointDefaults:Protocols=Http1 --Logging:LogLevel:Default=Warning")
-        { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
-        hub.BeginOutputReadLine();
+        using var hub = new ModelHubStub();
         try
         {
-            McpDataService.BaseUrl = url;
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-            for (var deadline = DateTime.Now.AddSeconds(30); ; Thread.Sleep(200))
-            {
-                try { await http.GetAsync(url + "/openapi/v1/mcp/servers/none"); break; }
-                catch (HttpRequestException) when (DateTime.Now < deadline && !hub.HasExited) { }
-            }
-
+            McpDataService.BaseUrl = hub.Url;
             var items = await McpDataService.Instance.GetMarketplaceItemsAsync(forceRefresh: true);
             // Hosted servers only, most viewed first; English locale names; tags = categories + tags.
             Assert.Equal(new[] { "Fetch", "Weather", "Time", "Arxiv Papers", "SQLite Explorer" }, items.Select(i => i.Name));
@@ -139,8 +128,6 @@ public class McpTests : AppDataTest
         finally
         {
             McpDataService.BaseUrl = "https://www.modelscope.cn";
-            hub.Kill(true);
-            hub.WaitForExit();
         }
     }
 

@@ -54,3 +54,33 @@ public sealed class MiddlewareStub : IDisposable
         Directory.Delete(Dir, true);
     }
 }
+
+/// <summary>
+/// The web API stand-in (Hugging Face / ModelScope model APIs, MCP marketplace) run as a process on a
+/// free 127.0.0.1 port, answering once constructed.
+/// </summary>
+public sealed class ModelHubStub : IDisposable
+{
+    private readonly Process _process;
+    public string Url { get; } = MiddlewareStub.FreeUrl();
+
+    public ModelHubStub()
+    {
+        // HTTP/1.1: the test output's appsettings.json (the middleware stand-in's) asks for HTTP/2 only.
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"ModelHubApi.dll --urls {Url} --Kestrel:EndpointDefaults:Protocols=Http1 --Logging:LogLevel:Default=Warning")
+        { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
+        _process.BeginOutputReadLine();
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+        for (var deadline = DateTime.Now.AddSeconds(30); ; Thread.Sleep(200))
+        {
+            try { http.GetAsync(Url + "/api/models/none").Wait(); break; }
+            catch (AggregateException) when (DateTime.Now < deadline && !_process.HasExited) { }
+        }
+    }
+
+    public void Dispose()
+    {
+        _process.Kill(true);
+        _process.WaitForExit();
+    }
+}

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using AISuperBuild.Helpers;
 using AISuperBuild.Models;
 using AISuperBuild.Services.Configuration;
@@ -138,16 +137,11 @@ public class ModelTests : AppDataTest
     [Fact]
     public async Task TagsComeFromTheModelApisThenTheReadme()
     {
-        var url = MiddlewareStub.FreeUrl();
-        using var hub = Process.Start(new ProcessStartInfo("dotnet", $"ModelHubApi.dll --urls {url} --Kestrel:EndpointDefaults:Protocols=Http1 --Logging:LogLevel:Default=Warning")
-        { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
-        try
+        using (var hub = new ModelHubStub())
         {
             var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-            { ["AppSettings:HuggingFaceUrl"] = url, ["AppSettings:ModelScopeUrl"] = url }).Build();
+            { ["AppSettings:HuggingFaceUrl"] = hub.Url, ["AppSettings:ModelScopeUrl"] = hub.Url }).Build();
             var tags = new HuggingFaceTagService(settings);
-            using var http = new HttpClient();
-            await WaitFor(() => { try { return http.GetAsync(url + "/api/models/x").Result != null; } catch (AggregateException) { return false; } });
 
             Assert.Equal(new[] { "Text-to-Text" }, await tags.GetTagsAsync("https://huggingface.co/Qwen/Qwen2.5-7B-Instruct"));
             Assert.Equal(new[] { "Embedding" }, await tags.GetTagsAsync("https://www.modelscope.cn/models/BAAI/bge-reranker-base"));
@@ -155,7 +149,6 @@ public class ModelTests : AppDataTest
             Assert.True(new HuggingFaceTagService().TryGetTagsFromCache("https://huggingface.co/Qwen/Qwen2.5-7B-Instruct", "", out var cached));
             Assert.Equal(new[] { "Text-to-Text" }, cached);
         }
-        finally { hub.Kill(true); }
 
         // Models without a hub link: the pipeline_tag of the README's front matter in their folder.
         Folder(_middleware.ModelHub, "Phi-chat-int4", "---\nlicense: mit\npipeline_tag: image-text-to-text\n---\n# Phi");
