@@ -27,7 +27,8 @@ namespace CalsaNor.UI
                 return;
             }
 
-            // The engine raises its events on its own thread.
+            // The engine raises its events on its own thread; the registration comes before detect completes.
+            bootstrapper.DetectBegin += (s, e) => installed = e.RegistrationType == RegistrationType.Full;
             bootstrapper.DetectComplete += (s, e) => Dispatcher.Invoke(() => OnDetectComplete(e));
             bootstrapper.PlanComplete += OnPlanComplete;
             bootstrapper.Progress += (s, e) => Dispatcher.Invoke(() => InstallProgress.Value = e.OverallPercentage);
@@ -44,7 +45,6 @@ namespace CalsaNor.UI
                 Finish(e.Status);
                 return;
             }
-            installed = e.Installed;
             StatusText.Text = installed ? "Installed." : "Ready to install.";
             ActionButton.Content = installed ? "Uninstall" : "Install";
             ActionButton.IsEnabled = true;

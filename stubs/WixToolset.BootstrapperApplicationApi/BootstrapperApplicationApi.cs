@@ -12,6 +12,9 @@ namespace WixToolset.BootstrapperApplicationApi
 
     public enum LaunchAction { Install, Uninstall }
 
+    /// <summary>The bundle's registration: none, an unfinished install, or a full install.</summary>
+    public enum RegistrationType { None, InProgress, Full }
+
     public interface IEngine
     {
         void Log(LogLevel level, string message);
@@ -27,9 +30,13 @@ namespace WixToolset.BootstrapperApplicationApi
         public int Status { get; init; }
     }
 
+    public class DetectBeginEventArgs : EventArgs
+    {
+        public RegistrationType RegistrationType { get; init; }
+    }
+
     public class DetectCompleteEventArgs : StatusEventArgs
     {
-        public bool Installed { get; init; }
     }
 
     public class ProgressEventArgs : EventArgs
@@ -41,6 +48,7 @@ namespace WixToolset.BootstrapperApplicationApi
     {
         protected internal IEngine engine;
 
+        public event EventHandler<DetectBeginEventArgs> DetectBegin;
         public event EventHandler<DetectCompleteEventArgs> DetectComplete;
         public event EventHandler<StatusEventArgs> PlanComplete;
         public event EventHandler<ProgressEventArgs> Progress;
@@ -48,7 +56,8 @@ namespace WixToolset.BootstrapperApplicationApi
 
         protected internal abstract void Run();
 
-        internal void OnDetectComplete(int status, bool installed) => DetectComplete?.Invoke(this, new DetectCompleteEventArgs { Status = status, Installed = installed });
+        internal void OnDetectBegin(RegistrationType registrationType) => DetectBegin?.Invoke(this, new DetectBeginEventArgs { RegistrationType = registrationType });
+        internal void OnDetectComplete(int status) => DetectComplete?.Invoke(this, new DetectCompleteEventArgs { Status = status });
         internal void OnPlanComplete(int status) => PlanComplete?.Invoke(this, new StatusEventArgs { Status = status });
         internal void OnProgress(int percent) => Progress?.Invoke(this, new ProgressEventArgs { OverallPercentage = percent });
         internal void OnApplyComplete(int status) => ApplyComplete?.Invoke(this, new StatusEventArgs { Status = status });
@@ -85,9 +94,10 @@ namespace WixToolset.BootstrapperApplicationApi
 
         public void Detect()
         {
-            bool installed = File.Exists(marker);
-            Log(LogLevel.Standard, $"Detect: installed={installed}");
-            application.OnDetectComplete(0, installed);
+            var registration = File.Exists(marker) ? RegistrationType.Full : RegistrationType.None;
+            Log(LogLevel.Standard, $"Detect: registration={registration}");
+            application.OnDetectBegin(registration);
+            application.OnDetectComplete(0);
         }
 
         public void Plan(LaunchAction action)
