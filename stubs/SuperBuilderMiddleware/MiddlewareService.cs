@@ -340,10 +340,10 @@ public class MiddlewareService(MiddlewareState s, ILogger<MiddlewareService> log
         if (string.IsNullOrWhiteSpace(r.Model) || r.Model.IndexOfAny(new[] { '/', '\\' }) >= 0) throw Fail(StatusCode.InvalidArgument, "Bad model name: " + r.Model);
         if (!Directory.Exists(r.SourceDir)) throw Fail(StatusCode.NotFound, "Source folder not found: " + r.SourceDir);
         var target = s.HubPath(r.Model);
-        // A folder already in place (downloaded or converted in the hub) is only registered.
+        // A folder already in place (downloaded or converted in the hub) is only registered; a model the hub holds is replaced.
         if (Path.GetFullPath(r.SourceDir).TrimEnd('/', '\\') != target)
         {
-            if (Directory.Exists(target)) throw Fail(StatusCode.AlreadyExists, "The hub already holds " + r.Model);
+            if (Directory.Exists(target)) Directory.Delete(target, true);
             CopyDir(r.SourceDir, target);
             if (r.MoveDirectory) Directory.Delete(r.SourceDir, true);
         }

@@ -7,6 +7,9 @@ using AISuperBuild.Services.MCP;
 using AISuperBuild.Services.Model;
 using AISuperBuild.Services.ModelService;
 using AISuperBuild.Services.RAG;
+using AISuperBuild.Services.Dialog;
+using AISuperBuild.ViewModels;
+using AISuperBuild.ViewModels.Dialogs;
 using Google.Protobuf.Collections;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -184,5 +187,46 @@ public class ImportExportTests : IDisposable
         Assert.False(File.Exists(pending));
         Assert.Equal("helper", Assert.Single(dst.Mcp.GetMCPAgentsList()).Name);
         await Until(() => dst.Indexed(dst.KbCopy));
+    }
+
+    /// <summary>Answers every dialog at once with its default result.</summary>
+    private sealed class NoDialogs : IDialogService
+    {
+        public Task<TResult> ShowDialogAsync<TViewModel, TResult>(Action<TViewModel>? configure = null)
+            where TViewModel : DialogViewModelBase<TResult> => Task.FromResult(default(TResult)!);
+    }
+
+    [Fact]
+    public async Task SetupModeImportsAPackageWithoutKnowledgeBaseFiles()
+    {
+        using var src = new Side("chat-a");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(src.Mw.ModelHub, "chat-a")).FullName, "weights.bin"), "weights");
+        File.WriteAllText(PathHelper.GetAssistantsConfigPath(), "{\"Default\":{\"LlmSelection\":\"chat-a\"}}");
+        await src.Config.LoadConfigAsync();
+        string zip = Path.Combine(src.Home, "backup.zip");
+        await src.Export.ExecuteExportAsync(new ExportOptionsResult { IncludeAssistants = true, IncludeModels = true, IncludeKnowledgeBase = true }, zip, NoProgress, default);
+        using var dst = new Side();
+        await dst.Config.LoadConfigAsync();
+        var models = new AIModelManagerViewModel(dst.Mw.Client, dst.Models, new ConfigUpdateService(), new SettingsService(dst.Config), null!);
+        var wizard = new ImportWizardViewModel(null!, dst.Import, new NoDialogs(), models) { IsSetupMode = true };
+
+        await wizard.AnalyzeZipAsync(zip);
+        Assert.Equal(ImportWizardState.Selection, wizard.CurrentState);
+        wizard.StartImportCommand.Execute(null);
+        await Until(() => Task.FromResult(wizard.CurrentState == ImportWizardState.Completed));
+        Assert.Equal("Import completed successfully!", wizard.StatusMessage);
+    }
+
+    [Fact]
+    public async Task ImportingItsOwnExportReplacesTheModelTheHubHolds()
+    {
+        using var side = new Side("chat-a");
+        var analysis = await side.Import.AnalyzeZipAsync(await ExportAll(side));
+        File.WriteAllText(Path.Combine(side.Mw.ModelHub, "chat-a", "weights.bin"), "changed");
+
+        var summary = await side.Import.ExecuteImportAsync(analysis.TempPath, new ImportOptions { ImportModels = true }, NoProgress, default);
+        Assert.False(summary.HasAnyFailure);
+        Assert.Equal((0, 1), (summary.Models.Added, summary.Models.Updated));
+        Assert.Equal("weights", File.ReadAllText(Path.Combine(side.Mw.ModelHub, "chat-a", "weights.bin")));
     }
 }

@@ -123,6 +123,12 @@ namespace AISuperBuild.Helpers
                         }
                         zipOutput.CloseEntry();
                     }
+                    // Empty folders are kept as directory entries.
+                    foreach (var dir in Directory.GetDirectories(sourceDir, "*", SearchOption.AllDirectories).Where(d => !Directory.EnumerateFileSystemEntries(d).Any()))
+                    {
+                        zipOutput.PutNextEntry(new ZipEntry(Path.GetRelativePath(sourceDir, dir).Replace('\\', '/') + "/"));
+                        zipOutput.CloseEntry();
+                    }
                     // With IsStreamOwner set, disposing zipOutput also closes fileStream.
                     zipOutput.IsStreamOwner = true;
                     // Finish writes the central directory; without it the archive cannot be

@@ -80,6 +80,8 @@ namespace AISuperBuild.Services
                     await CancellableFileHelper.CompressDirectoryAsync(dir, Path.Combine(staging, "model", type, info.FullName + ".zip"), null,
                         Step($"Exporting Model: {info.FullName}", Size(dir)), token);
                 }
+                // The folder is always in the package (setup-mode import requires it), empty when there are no files.
+                Directory.CreateDirectory(Path.Combine(staging, "knowledgebase"));
                 foreach (var file in kbFiles)
                 {
                     await CancellableFileHelper.CopyFileAsync(file, Path.Combine(staging, "knowledgebase", Path.GetFileName(file)),
