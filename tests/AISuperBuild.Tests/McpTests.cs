@@ -41,7 +41,7 @@ public class McpTests : AppDataTest
         await _mcp.InitializeAsync();
         Assert.Empty(_mcp.GetMCPServersList());
         Assert.True((await _mcp.AddMCPServerAsync(new MCPServerItem(0, "fs", "npx", "-y fs-mcp", "", ""))).Success);
-        Assert.True((await _mcp.AddMCPServerAsync(new MCPServerItem(0, "web", "", "", "http://127.0.0.1:9/mcp", ""))).Success);
+        Assert.True((await _mcp.AddMCPServerAsync(new MCPServerItem(0, "web", "", "", "http://localhost:9/mcp", ""))).Success);
         Assert.False((await _mcp.AddMCPServerAsync(new MCPServerItem(0, "fs", "uvx", "", "", ""))).Success);
         var fs = Server("fs");
         Assert.Equal("URL", Server("web").Type);
@@ -75,6 +75,27 @@ public class McpTests : AppDataTest
         Assert.True((await _mcp.RemoveMCPAgentAsync(Agent("helper"))).Success);
         Assert.Empty(_mcp.GetMCPAgentsList());
         Assert.Equal("[]", File.ReadAllText(PathHelper.GetAgentAvailableConfigPath()).Trim());
+    }
+
+    [Fact]
+    public async Task AUrlServerNeedsNoCommand()
+    {
+        await _mcp.InitializeAsync();
+        Assert.True((await _mcp.AddMCPServerAsync(new MCPServerItem(0, "web", null!, "", "http://localhost:9/mcp", ""))).Success);
+        Assert.True((await _mcp.EditMCPServerAsync(new MCPServerItem(Server("web").Id, "web", null!, "", "http://localhost:9/v2", ""))).Success);
+    }
+
+    [Fact]
+    public async Task AServerRenameShowsInItsAgents()
+    {
+        await _mcp.InitializeAsync();
+        await _mcp.AddMCPServerAsync(new MCPServerItem(0, "fs", "npx", "", "", ""));
+        var id = Server("fs").Id;
+        await _mcp.AddMCPAgentAsync(new MCPAgentItem(0, "helper", "d", "p", new RepeatedField<int> { id }, ""));
+
+        Assert.True((await _mcp.EditMCPServerAsync(new MCPServerItem(id, "files", "npx", "", "", ""))).Success);
+
+        Assert.Equal("files", Agent("helper").MCPServers);
     }
 
     [Fact]

@@ -135,6 +135,21 @@ public class ModelTests : AppDataTest
     }
 
     [Fact]
+    public async Task OnlyAnInstalledModelCanBeDeleted()
+    {
+        await _config.LoadConfigAsync();
+        var item = Model("Phi-chat-int4");
+        Assert.False(item.IsDeletable);
+
+        _pipeline.CreateDownloadJob(item);
+        await WaitFor(() => item.IsDeletable);
+        await _models.RemoveModelAsync(item);
+
+        Assert.Equal(ModelStatus.Download, item.Status);
+        Assert.False(item.IsDeletable);
+    }
+
+    [Fact]
     public async Task TagsComeFromTheModelApisThenTheReadme()
     {
         using (var hub = new ModelHubStub())

@@ -53,7 +53,12 @@ namespace AISuperBuild.Models
         public ModelStatus Status
         {
             get => _status;
-            set => SetProperty(ref _status, value);
+            // Only an available model may be deleted, so each status change recomputes
+            // IsDeletable; ModelListViewModel's refresh also keeps models in use from it.
+            set
+            {
+                if (SetProperty(ref _status, value)) IsDeletable = value == ModelStatus.Available;
+            }
         }
 
         /// <summary>

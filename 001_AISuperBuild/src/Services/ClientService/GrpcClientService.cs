@@ -812,7 +812,7 @@ namespace AISuperBuild.Services.ClientService
                 {
                     Id = item.Id,
                     ServerName = item.ServerName,
-                    Command = item.Command,
+                    Command = item.Command ?? "",
                     Args = item.Args ?? "",
                     Url = item.Url ?? "",
                     Env = item.Env ?? ""
@@ -840,7 +840,7 @@ namespace AISuperBuild.Services.ClientService
                 var mcpServer = new SuperBuilderWinService.MCPServer
                 {
                     ServerName = item.ServerName,
-                    Command = item.Command,
+                    Command = item.Command ?? "",
                     Args = item.Args ?? "",
                     Url = item.Url ?? "",
                     Env = item.Env ?? ""

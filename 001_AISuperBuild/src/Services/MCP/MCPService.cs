@@ -184,7 +184,7 @@ public class MCPService : IMCPService
         try
         {
             // The cached copy is updated whatever response.Success says, and no change event is
-            // raised.
+            // raised; the agents are reloaded so their server names follow.
             var response = await _clientService.EditMCPServerAsync(item);
 
             // 1. 尋找快取中的項目
@@ -198,6 +198,7 @@ public class MCPService : IMCPService
                 cachedItem.Args = item.Args;
                 cachedItem.Url = item.Url;
                 cachedItem.Env = item.Env;
+                await InitialMCPAgets();
             }
             return response;
         }

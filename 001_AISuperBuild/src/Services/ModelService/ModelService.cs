@@ -2,6 +2,7 @@
 using AISuperBuild.DTOs;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -155,19 +156,9 @@ namespace AISuperBuild.Services.ModelService
                     }
                 }
 
-                // TypeTags is changed on the dispatcher thread. Entries are added without
-                // duplicates.
-                OnUiThread(() =>
-                {
-                    item.TypeTags.Clear();
-                    foreach (var t in tags)
-                    {
-                        if (!item.TypeTags.Contains(t)) 
-                        {
-                            item.TypeTags.Add(t);
-                        }
-                    }
-                });
+                // TypeTags is replaced on the dispatcher thread, so the list's tag column (a
+                // converter's copy) is rebuilt. Entries are added without duplicates.
+                OnUiThread(() => item.TypeTags = new ObservableCollection<string>(tags.Distinct()));
             }
         }
 
@@ -433,10 +424,7 @@ namespace AISuperBuild.Services.ModelService
 
                 if (tags != null && tags.Count > 0 && !tags.Contains("Error") && !tags.Contains("Unknown"))
                 {
-                    OnUiThread(() => {
-                        item.TypeTags.Clear();
-                        foreach (var t in tags) item.TypeTags.Add(t);
-                    });
+                    OnUiThread(() => item.TypeTags = new ObservableCollection<string>(tags));
                 }
             }
             catch (Exception) { }

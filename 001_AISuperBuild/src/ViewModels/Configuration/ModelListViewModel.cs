@@ -160,7 +160,8 @@ namespace AISuperBuild.ViewModels.Configuration
             NavigateBackCommand = new RelayCommand(_ => Navigate?.Invoke(typeof(AIAssistantListViewModel), null));
             PreviousPageCommand = new RelayCommand(_ => PreviousPage(), _ => CanGoToPreviousPage());
             NextPageCommand = new RelayCommand(_ => NextPage(), _ => CanGoToNextPage());
-            RetryCommand = new RelayCommand(item => Retry(item as ModelItem));
+            // Retry is for failed downloads only (the row menu's Retry is disabled otherwise).
+            RetryCommand = new RelayCommand(item => Retry(item as ModelItem), item => (item as ModelItem)?.Status == ModelStatus.DownloadFailed);
             CancelCommand = new RelayCommand(item => Cancel(item as ModelItem));
             DownloadModelCommand = new RelayCommand(async item => await DownloadModel(item as ModelItem));
             DeleteCommand = new RelayCommand(async item => await DeleteModel(item as ModelItem));
@@ -530,9 +531,8 @@ namespace AISuperBuild.ViewModels.Configuration
                 if (modelItem != null)
                 {
                     modelItem.Status = newStatus;
-                    // A status change can make the model deletable or not, so its delete state is
-                    // recomputed here; upload and conversion status events do not recompute it,
-                    // leaving that to the next full refresh.
+                    // A status change can make the model deletable or not; the item recomputes
+                    // that itself, and here it is also checked against the models in use.
                     UpdateItemDeletableState(modelItem);
                 }
             });
