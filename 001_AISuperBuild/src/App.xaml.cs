@@ -104,6 +104,8 @@ public partial class App : Application
         _services.GetRequiredService<AIModelManagerViewModel>();
         await _services.GetRequiredService<SessionViewModel>().LoadHistoryAsync();
         await _services.GetRequiredService<Services.MCP.IMCPService>().InitializeAsync();
+        await _services.GetRequiredService<Services.Assistants.IAIAssistantService>().InitializeAsync();
+        await _services.GetRequiredService<Services.RAG.IRAGStateService>().InitializeAsync();
 
         // First run: when the middleware's config requires models its model hub lacks, the setup
         // dialog gets them (download or package import); what a setup-mode import staged is applied

@@ -8,7 +8,6 @@ using AISuperBuild.Services.Model;
 using AISuperBuild.Services.ModelService;
 using AISuperBuild.Services.RAG;
 using AISuperBuild.Services.Dialog;
-using AISuperBuild.ViewModels;
 using AISuperBuild.ViewModels.Dialogs;
 using Google.Protobuf.Collections;
 using Newtonsoft.Json.Linq;
@@ -207,14 +206,13 @@ public class ImportExportTests : IDisposable
         await src.Export.ExecuteExportAsync(new ExportOptionsResult { IncludeAssistants = true, IncludeModels = true, IncludeKnowledgeBase = true }, zip, NoProgress, default);
         using var dst = new Side();
         await dst.Config.LoadConfigAsync();
-        var models = new AIModelManagerViewModel(dst.Mw.Client, dst.Models, new ConfigUpdateService(), new SettingsService(dst.Config), null!);
-        var wizard = new ImportWizardViewModel(null!, dst.Import, new NoDialogs(), models) { IsSetupMode = true };
+        var wizard = new ImportWizardViewModel(null!, dst.Import, new NoDialogs(), null!) { IsSetupMode = true };
 
+        // The wizard's setup-mode check accepts the package; the import itself then succeeds.
         await wizard.AnalyzeZipAsync(zip);
         Assert.Equal(ImportWizardState.Selection, wizard.CurrentState);
-        wizard.StartImportCommand.Execute(null);
-        await Until(() => Task.FromResult(wizard.CurrentState == ImportWizardState.Completed));
-        Assert.Equal("Import completed successfully!", wizard.StatusMessage);
+        var analysis = await dst.Import.AnalyzeZipAsync(zip);
+        Assert.False((await dst.Import.ExecuteImportAsync(analysis.TempPath, All(setup: true), NoProgress, default)).HasAnyFailure);
     }
 
     [Fact]

@@ -32,6 +32,7 @@ namespace AISuperBuild.ViewModels.Configuration
         private ListSortDirection _sortDirection = ListSortDirection.Ascending;
         private readonly IDialogService _dialogService;
         private readonly IConfigService _configService;
+        private readonly AIModelManagerViewModel _aiModelManager;
 
         private string _sortColumn = string.Empty;
 
@@ -167,12 +168,14 @@ namespace AISuperBuild.ViewModels.Configuration
             IAIAssistantService assistantService,
             IModelService modelService,
             IDialogService dialogService,
-            IConfigService configService)
+            IConfigService configService,
+            AIModelManagerViewModel aiModelManager)
         {
             _assistantService = assistantService;
             _modelService = modelService;
             _dialogService = dialogService;
             _configService = configService;
+            _aiModelManager = aiModelManager;
             _exportDialogService = new ExportDialogService();
 
 
@@ -303,8 +306,9 @@ namespace AISuperBuild.ViewModels.Configuration
 
                 await File.WriteAllTextAsync(targetPath, existingJson.ToString(Formatting.Indented));
 
-                // Refresh the list
+                // Refresh the list and the chat's model selector
                 OnNavigatedTo(null);
+                await _aiModelManager.RefreshConfigurationsAsync();
             }
             catch (JsonException)
             {
@@ -679,7 +683,7 @@ namespace AISuperBuild.ViewModels.Configuration
                 IsDeleteCheckVisible = false;
                 if (shouldDelete)
                 {
-                    _assistantService.RemoveAssistant(item.Name);
+                    RefreshModelSelectorAfter(_assistantService.RemoveAssistant(item.Name));
                     UpdateDisplayList();
                 }
             });
@@ -688,6 +692,8 @@ namespace AISuperBuild.ViewModels.Configuration
 
         public void OnNavigatedTo(object parameter)
         {
+            // The New Assistant page comes back with the name it saved.
+            if (parameter is string savedName) _ = _aiModelManager.RefreshConfigurationsAsync(savedName);
             // Start initialization immediately to process startup configs.
             _assistantService.InitializeAsync().ContinueWith(_ =>
             {
@@ -728,14 +734,23 @@ namespace AISuperBuild.ViewModels.Configuration
                             return;
                         }
                         // Update the single assistant's availability
-                        _assistantService.UpdateAssistantAvailability(changedAssistant.Name, changedAssistant.IsAvailable);
+                        RefreshModelSelectorAfter(_assistantService.UpdateAssistantAvailability(changedAssistant.Name, changedAssistant.IsAvailable));
                     }
                     else
                     {
-                        _assistantService.UpdateAssistantAvailability(changedAssistant.Name, changedAssistant.IsAvailable);
+                        RefreshModelSelectorAfter(_assistantService.UpdateAssistantAvailability(changedAssistant.Name, changedAssistant.IsAvailable));
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Once the change is saved, the chat's model selector reloads the assistants.
+        /// </summary>
+        private async void RefreshModelSelectorAfter(Task change)
+        {
+            await change;
+            await _aiModelManager.RefreshConfigurationsAsync();
         }
 
         private void CreateNewAssistant()

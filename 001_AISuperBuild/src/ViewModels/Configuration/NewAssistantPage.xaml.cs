@@ -323,7 +323,7 @@ namespace AISuperBuild.ViewModels.Configuration
             
             // The list will be refreshed in OnNavigatedTo
 
-            Navigate?.Invoke(typeof(AIAssistantListViewModel), null); // Navigate back to the list page
+            Navigate?.Invoke(typeof(AIAssistantListViewModel), NewProfileName); // Navigate back to the list page, which refreshes the model selector with the saved name
         }
 
 

@@ -286,7 +286,7 @@ namespace AISuperBuild.ViewModels.Dialogs
                 StatusMessage = "Reloading configurations...";
                 // Configurations are reloaded before the summary dialog so imported models are
                 // visible once the wizard closes.
-                await AIModelManager.LoadConfigurationsAsync();
+                await AIModelManager.RefreshConfigurationsAsync();
 
                 await _dialogService.ShowDialogAsync<ImportResultDialogViewModel, bool>((vm) =>
                 {
