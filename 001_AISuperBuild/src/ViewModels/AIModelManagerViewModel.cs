@@ -132,8 +132,12 @@ namespace AISuperBuild.ViewModels
                 // Re-selects the requested or previous profile by name after the reload, because
                 // the reload replaces every ModelConfiguration instance; falls back to the first
                 // entry when the name has gone.
-                SelectedConfiguration = AvailableConfigurations.FirstOrDefault(c => c.DisplayName == nameToSelect) ??
+                var target = AvailableConfigurations.FirstOrDefault(c => c.DisplayName == nameToSelect) ??
                     AvailableConfigurations.FirstOrDefault();
+                // The reload has already selected an equal profile, so the setter would return early:
+                // run the switch here, whose own sync check skips the push when nothing changed.
+                if (Equals(SelectedConfiguration, target)) await OnSelectedConfigurationChangedAsync(target);
+                else SelectedConfiguration = target;
                 return;
             });
         }
