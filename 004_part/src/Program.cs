@@ -19,7 +19,7 @@ class Program
             var dirInfo = new DirectoryInfo(targetDir);
             var ds = dirInfo.GetAccessControl();
             ds.AddAccessRule(new FileSystemAccessRule("Everyone",
-                FileSystemRights.FullControl,
+                FileSystemRights.ReadAndExecute,
                 InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                 PropagationFlags.None,
                 AccessControlType.Allow));
@@ -39,7 +39,7 @@ class Program
             {
                 var fs = file.GetAccessControl();
                 fs.AddAccessRule(new FileSystemAccessRule("Everyone",
-                    FileSystemRights.FullControl,
+                    FileSystemRights.ReadAndExecute,
                     AccessControlType.Allow));
                 file.SetAccessControl(fs);
             }
@@ -73,6 +73,7 @@ class Program
             catch (Exception ex)
             {
                 Log("unzip failed: " + ex.Message);
+                Environment.ExitCode = 1;
             }
 
             SetPermissions(dir);

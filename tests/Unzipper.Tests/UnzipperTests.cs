@@ -18,7 +18,9 @@ public class UnzipperTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private string Run(params string[] args)
+    private string Run(params string[] args) => RunExpecting(0, args);
+
+    private string RunExpecting(int exitCode, params string[] args)
     {
         var psi = new ProcessStartInfo("mono") { WorkingDirectory = _dir, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add("unzipper.exe");
@@ -26,7 +28,7 @@ public class UnzipperTests : IDisposable
         psi.Environment["MONO_IOMAP"] = "all";
         using var p = Process.Start(psi)!;
         Assert.True(p.WaitForExit(60000));
-        Assert.Equal(0, p.ExitCode);
+        Assert.Equal(exitCode, p.ExitCode);
         var log = Path.Combine(_dir, "helplog.txt");
         return File.Exists(log) ? File.ReadAllText(log) : "";
     }
@@ -53,9 +55,9 @@ public class UnzipperTests : IDisposable
     }
 
     [Fact]
-    public void InstallWithoutZipLogsFailure()
+    public void InstallWithoutZipLogsFailureAndExitsNonZero()
     {
-        Assert.Contains("unzip failed: ", Run("install"));
+        Assert.Contains("unzip failed: ", RunExpecting(1, "install"));
     }
 
     [Fact]
