@@ -153,7 +153,7 @@ namespace CalsaNor.UI
             catch
             {
             }
-            return true;
+            return false;
         }
 
         private static bool CheckCpuCoreUltra()

@@ -9,6 +9,11 @@ namespace CalsaNorUI.Tests
         [Fact]
         public void RefusesMachineWithoutWmi() => Assert.False(HardwareValidator.IsHardwareCompatible());
 
+        // The processor check refuses first here, so the model check is called on its own.
+        [Fact]
+        public void ModelCheckRefusesWhenModelQueryFails() => Assert.False((bool)typeof(HardwareValidator)
+            .GetMethod("CheckBriveriaNucModel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, null)!);
+
         [Fact]
         public void DriverVersionsFallBackWithoutWmi()
         {
