@@ -27,32 +27,37 @@ namespace AISuperBuildService.Services
 
         // calibrating: the controller, only a single task is allowed at a time
         private static EvaluateController evaluateController;
+        private static readonly object processLock = new object();
 
         public override Task<EvaluateProcessReply> EvaluateProcess(EvaluateProcessRequest request, ServerCallContext context)
         {
-            // While the current task is processing, a new request does not start anything. It gets
-            // the running task's id and status with error code 0.
-            if (evaluateController != null && evaluateController.GetStatus().Equals(BackendState.TaskStatus.processing.ToString()))
+            // The check and the start run under one lock, so concurrent requests start one task.
+            lock (processLock)
             {
+                // While the current task is processing, a new request does not start anything. It gets
+                // the running task's id and status with error code 0.
+                if (evaluateController != null && evaluateController.GetStatus().Equals(BackendState.TaskStatus.processing.ToString()))
+                {
+                    return Task.FromResult(new EvaluateProcessReply
+                    {
+                        Id = evaluateController.GetId(),
+                        Status = evaluateController.GetStatus(),
+                        ErrorCode = 0
+                    });
+                }
+
+                evaluateController = new EvaluateController();
+                var errorCode = evaluateController.Process(request);
+
+                var task_Id = evaluateController.GetId();
+
                 return Task.FromResult(new EvaluateProcessReply
                 {
-                    Id = evaluateController.GetId(),
+                    Id = task_Id,
                     Status = evaluateController.GetStatus(),
-                    ErrorCode = 0
+                    ErrorCode = errorCode
                 });
             }
-
-            evaluateController = new EvaluateController();
-            var errorCode = evaluateController.Process(request);
-
-            var task_Id = evaluateController.GetId();
-
-            return Task.FromResult(new EvaluateProcessReply
-            {
-                Id = task_Id,
-                Status = evaluateController.GetStatus(),
-                ErrorCode = errorCode
-            });
         }
 
         // Calibrating: If a task ID is found, the onlineeval results will return
