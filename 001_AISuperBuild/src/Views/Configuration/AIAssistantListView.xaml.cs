@@ -27,8 +27,10 @@ public partial class AIAssistantListView : UserControl
             contextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
             
             // 菜单打开后，调整位置以将其右侧边缘对齐到按钮右侧边缘
-            contextMenu.Loaded += (s, args) =>
+            RoutedEventHandler? onLoaded = null;
+            onLoaded = (s, args) =>
             {
+                contextMenu.Loaded -= onLoaded;
                 if (s is ContextMenu menu)
                 {
                     // 计算偏移量，将菜单右侧边缘对齐到按钮右侧边缘
@@ -36,6 +38,7 @@ public partial class AIAssistantListView : UserControl
                     menu.HorizontalOffset = button.ActualWidth - menu.ActualWidth;
                 }
             };
+            contextMenu.Loaded += onLoaded;
             
             contextMenu.IsOpen = true;
             // Marking the event handled stops the click from also reaching the button or its

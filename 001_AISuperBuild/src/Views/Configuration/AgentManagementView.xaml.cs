@@ -48,8 +48,10 @@ public partial class AgentManagementView : UserControl
             contextMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
             
             // 菜单打开后，调整位置以将其右侧边缘对齐到按钮右侧边缘
-            contextMenu.Loaded += (s, args) =>
+            RoutedEventHandler? onLoaded = null;
+            onLoaded = (s, args) =>
             {
+                contextMenu.Loaded -= onLoaded;
                 // Example: for a 32-wide button and a 200-wide menu the offset is 32 - 200 = -168,
                 // so the menu shifts left until the right edges meet.
                 if (s is ContextMenu menu)
@@ -59,6 +61,7 @@ public partial class AgentManagementView : UserControl
                     menu.HorizontalOffset = button.ActualWidth - menu.ActualWidth;
                 }
             };
+            contextMenu.Loaded += onLoaded;
             
             // Setting IsOpen triggers layout, which raises the Loaded handler registered above.
             contextMenu.IsOpen = true;

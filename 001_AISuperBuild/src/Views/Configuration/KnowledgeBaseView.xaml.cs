@@ -23,13 +23,16 @@ public partial class KnowledgeBaseView : UserControl
         contextMenu.Placement = PlacementMode.Bottom;
         // The menu's ActualWidth is only known after layout, so the offset waits for Loaded. A
         // 40-wide button and a 160-wide menu give -120, which lines up their right edges.
-        contextMenu.Loaded += (s, args) =>
+        RoutedEventHandler? onLoaded = null;
+        onLoaded = (s, args) =>
         {
+            contextMenu.Loaded -= onLoaded;
             if (s is ContextMenu menu)
             {
                 menu.HorizontalOffset = button.ActualWidth - menu.ActualWidth;
             }
         };
+        contextMenu.Loaded += onLoaded;
         contextMenu.IsOpen = true;
         e.Handled = true;
     }

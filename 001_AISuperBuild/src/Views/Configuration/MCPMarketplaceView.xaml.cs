@@ -19,13 +19,16 @@ namespace AISuperBuild.Views.Configuration {
             }
             menu.PlacementTarget = button;
             menu.Placement = PlacementMode.Bottom;
-            menu.Loaded += (s, args) => {
+            RoutedEventHandler? onLoaded = null;
+            onLoaded = (s, args) => {
+                menu.Loaded -= onLoaded;
                 if (s is ContextMenu opened) {
                     // Shifting left by the width difference lines up the right edges. For example,
                     // an 80-wide button and a 200-wide menu give an offset of -120.
                     opened.HorizontalOffset = button.ActualWidth - opened.ActualWidth;
                 }
             };
+            menu.Loaded += onLoaded;
             menu.IsOpen = true;
             e.Handled = true;
         }

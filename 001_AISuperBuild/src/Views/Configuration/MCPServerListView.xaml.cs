@@ -21,13 +21,16 @@ namespace AISuperBuild.Views.Configuration {
             }
             menu.PlacementTarget = button;
             menu.Placement = PlacementMode.Bottom;
-            menu.Loaded += (s, args) => {
+            RoutedEventHandler? onLoaded = null;
+            onLoaded = (s, args) => {
+                menu.Loaded -= onLoaded;
                 if (s is ContextMenu opened) {
                     // Shifting left by the width difference lines up the right edges. For example,
                     // a 60-wide button and a 150-wide menu give -90.
                     opened.HorizontalOffset = button.ActualWidth - opened.ActualWidth;
                 }
             };
+            menu.Loaded += onLoaded;
             menu.IsOpen = true;
             e.Handled = true;
         }

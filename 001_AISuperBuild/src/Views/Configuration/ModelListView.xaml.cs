@@ -33,13 +33,16 @@ public partial class ModelListView : UserControl
         contextMenu.Placement = PlacementMode.Bottom;
         // The menu's width is zero until it is laid out, so right-edge alignment waits for Loaded.
         // A 40-wide button and a 160-wide menu give an offset of -120.
-        contextMenu.Loaded += (s, args) =>
+        RoutedEventHandler? onLoaded = null;
+        onLoaded = (s, args) =>
         {
+            contextMenu.Loaded -= onLoaded;
             if (s is ContextMenu menu)
             {
                 menu.HorizontalOffset = button.ActualWidth - menu.ActualWidth;
             }
         };
+        contextMenu.Loaded += onLoaded;
         contextMenu.IsOpen = true;
         e.Handled = true;
     }

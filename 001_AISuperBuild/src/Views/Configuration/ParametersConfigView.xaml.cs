@@ -27,11 +27,14 @@ namespace AISuperBuild.Views.Configuration
 
             // ActualWidth is known only after layout. For example, a 30-wide button and a 120-wide
             // menu give an offset of -90, which lines up their right edges.
-            ctx.Loaded += (s, args) =>
+            RoutedEventHandler? onLoaded = null;
+            onLoaded = (s, args) =>
             {
+                ctx.Loaded -= onLoaded;
                 if (s is ContextMenu menu)
                     menu.HorizontalOffset = button.ActualWidth - menu.ActualWidth;
             };
+            ctx.Loaded += onLoaded;
 
             ctx.IsOpen = true;
             // Handling the preview event stops the button's own click processing.
