@@ -163,10 +163,19 @@ namespace AISuperBuild.ViewModels
             });
             if (!confirm) return;
 
-            // Ids of 0 or less are not sent to the server for removal.
+            // Ids of 0 or less are not sent to the server for removal. A failed removal is
+            // reported and the session stays in the list.
             if (sessionToDelete.Id > 0)
             {
-                await _clientService.RemoveSessionAsync(sessionToDelete.Id);
+                try
+                {
+                    await _clientService.RemoveSessionAsync(sessionToDelete.Id);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"An error occurred while deleting the session.\n\nError details: {ex.Message}", "Delete Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
             }
 
             bool wasCurrentSession = (CurrentSession == sessionToDelete);
