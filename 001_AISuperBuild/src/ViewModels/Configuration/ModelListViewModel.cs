@@ -581,21 +581,25 @@ namespace AISuperBuild.ViewModels.Configuration
             item.IsDeletable = item.Status == ModelStatus.Available && !isActive;
         }
 
+        /// <summary>
+        /// All models of the type, not the filtered source lists, so a model hidden by the search,
+        /// availability or tag filters still counts.
+        /// </summary>
         private List<ModelItem> GetSourceListByType(string modelType)
         {
             if (string.Equals(modelType, "chat_model", StringComparison.OrdinalIgnoreCase))
             {
-                return _llmSourceList;
+                return _modelService.GetAllModels().Where(m => m.ModelInfo.ModelType == "chat_model").ToList();
             }
 
             if (string.Equals(modelType, "embedding_model", StringComparison.OrdinalIgnoreCase))
             {
-                return _embeddingSourceList;
+                return _modelService.GetAllModels().Where(m => m.ModelInfo.ModelType == "embedding_model").ToList();
             }
 
             if (string.Equals(modelType, "ranker_model", StringComparison.OrdinalIgnoreCase))
             {
-                return _rerankerSourceList;
+                return _modelService.GetAllModels().Where(m => m.ModelInfo.ModelType == "ranker_model").ToList();
             }
 
             // An unknown type gives an empty list, so the duplicate check never finds a match for
@@ -606,9 +610,6 @@ namespace AISuperBuild.ViewModels.Configuration
         private async Task<bool> CanPreProcessModelAsync(string modelName, string modelType)
         {
             var sourceList = GetSourceListByType(modelType);
-            // The duplicate check searches only the filtered source list, so a model hidden by the
-            // search, availability or tag filters is not found here and no duplicate warning is
-            // shown.
             var existingItem = sourceList.FirstOrDefault(m =>
                 m.ModelInfo.FullName != null &&
                 m.ModelInfo.FullName.Equals(modelName, StringComparison.OrdinalIgnoreCase));
