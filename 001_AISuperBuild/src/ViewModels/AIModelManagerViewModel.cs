@@ -124,7 +124,8 @@ namespace AISuperBuild.ViewModels
             // Determine which configuration name to select after the refresh
             string nameToSelect = targetDisplayName ?? SelectedConfiguration?.DisplayName;
 
-            // Ensure UI updates happen on the UI thread
+            // Ensure UI updates happen on the UI thread; the unwrapped task ends when the reload
+            // and reselection inside it have finished.
             await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 await LoadConfigurationsAsync();
@@ -139,7 +140,7 @@ namespace AISuperBuild.ViewModels
                 if (Equals(SelectedConfiguration, target)) await OnSelectedConfigurationChangedAsync(target);
                 else SelectedConfiguration = target;
                 return;
-            });
+            }).Task.Unwrap();
         }
 
         /// <summary>
@@ -627,7 +628,8 @@ namespace AISuperBuild.ViewModels
                                 // restarting before readiness is polled.
                                 await Task.Delay(3000);
                                 // Keep the redundant LoadModels(), as it ensures the model is loaded after the server configuration updates.
-                                await CheckBackendServiceReadyAsync();
+                                // A service that is not ready (already reported) ends the switch.
+                                if (!await CheckBackendServiceReadyAsync()) return;
                                 await LoadBackendModelsAsync();
 
                                 // B. Update Backend Parameters (Temperature, etc.) regardless of model change
@@ -641,7 +643,7 @@ namespace AISuperBuild.ViewModels
                                 await UpdatedParametersAsync(assistantsJson);
 
                                 // D. Inform backend it's ready (used by C++ caching logic)
-                                await CheckBackendServiceReadyAsync();
+                                if (!await CheckBackendServiceReadyAsync()) return;
                                 await LoadBackendModelsAsync();
                             }
 
@@ -652,8 +654,13 @@ namespace AISuperBuild.ViewModels
 
                         return;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        await _dialogService.ShowDialogAsync<MessageDialogViewModel, bool?>(vm =>
+                        {
+                            vm.Title = "Configuration Error";
+                            vm.Message = $"Failed to switch the AI assistant: {ex.Message}";
+                        });
                         return;
                     }
                 }
