@@ -132,11 +132,11 @@ public class EvaluationProgressViewModel : DialogViewModelBase<EvaluationProgres
             _currentTaskId = startReply.Id;
             await PollResultAsync(_currentTaskId);
         }
-        catch
+        catch (Exception ex)
         {
-            // Any exception while starting closes as Cancelled without IsError, so the caller sees
-            // no error message.
-            Close(new EvaluationProgressDialogResult { Action = ProgressDialogAction.Cancelled });
+            // Any exception while starting closes as Cancelled with IsError and its message, so
+            // the caller can tell the user.
+            Close(new EvaluationProgressDialogResult { Action = ProgressDialogAction.Cancelled, IsError = true, ErrorMessage = ex.Message });
         }
     }
 
@@ -153,6 +153,8 @@ public class EvaluationProgressViewModel : DialogViewModelBase<EvaluationProgres
             try
             {
                 var resultReply = await _grpcService.GetResultAsync(taskId);
+                // A cancel made during the delay or the request drops this reply.
+                if (!IsProcessing) break;
 
                 // 检查是否完成 (兼容 finished / completed)
                 if (string.Equals(resultReply.Status, "completed", StringComparison.OrdinalIgnoreCase) ||
