@@ -151,6 +151,10 @@ public class ImportExportTests : IDisposable
         var analysis = await side.Import.AnalyzeZipAsync(await ExportAll(side));
         File.WriteAllText(Path.Combine(analysis.TempPath, "configure", "mcp_agent.json"), "{ broken");
         File.WriteAllText(PathHelper.GetAssistantsConfigPath(), "{\"Other\":{}}");
+        // A file of an earlier import that the package's file of the same name overwrites.
+        File.WriteAllText(Path.Combine(analysis.TempPath, "knowledgebase", "notes.txt"), "imported");
+        string earlier = Path.Combine(Directory.CreateDirectory(Path.GetDirectoryName(side.KbCopy)!).FullName, "notes.txt");
+        File.WriteAllText(earlier, "earlier");
         var model = side.Models.GetAllModels().Single(m => m.ModelInfo.FullName == "chat-a");
 
         await Assert.ThrowsAsync<Exception>(() => side.Import.ExecuteImportAsync(analysis.TempPath, All(), NoProgress, default));
@@ -161,6 +165,7 @@ public class ImportExportTests : IDisposable
         Assert.Equal(ModelStatus.Available, model.Status);
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(PathHelper.GetAppFolderPath(), "model_staging", "UploadStaging")));
         Assert.False(File.Exists(side.KbCopy));
+        Assert.Equal("earlier", File.ReadAllText(earlier));
     }
 
     [Fact]

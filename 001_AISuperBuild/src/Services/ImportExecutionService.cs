@@ -447,6 +447,13 @@ namespace AISuperBuild.Services
 
                         try
                         {
+                            // A local file of the same name (from an earlier import) is backed up
+                            // first, so rollback puts it back, also after a cancelled copy.
+                            string kbBackupPath = Path.Combine(stagingDir, "kb_backup_" + fileName);
+                            if (File.Exists(destPath)) {
+                                File.Copy(destPath, kbBackupPath, true);
+                                rollbackActions.Push(() => File.Copy(kbBackupPath, destPath, true));
+                            }
                             await CancellableFileHelper.CopyFileAsync(srcFilePath, destPath, subProgress(myKbWeight), token);
                             // The delete-on-rollback action is registered only after the copy
                             // succeeds. A failed copy may leave a partial file that rollback will
