@@ -169,6 +169,24 @@ public class ImportExportTests : IDisposable
     }
 
     [Fact]
+    public async Task AFailedModelUploadLeavesNoImportedAgent()
+    {
+        using var src = new Side("chat-a");
+        string zip = await ExportAll(src);
+        using var dst = new Side();
+        await dst.Config.LoadConfigAsync();
+        var analysis = await dst.Import.AnalyzeZipAsync(zip);
+        // The staged model folder is gone when the commit starts, so its upload fails.
+        var progress = new SyncProgress(r => { if (r.Item1.StartsWith("Finalizing")) Directory.Delete(Path.Combine(PathHelper.GetAppFolderPath(), "model_staging", "UploadStaging"), true); });
+
+        await Assert.ThrowsAsync<Exception>(() => dst.Import.ExecuteImportAsync(analysis.TempPath, All(), progress, default));
+
+        await dst.Mcp.InitializeAsync();
+        Assert.Empty(dst.Mcp.GetMCPAgentsList());
+        Assert.Empty(dst.Mcp.GetMCPServersList());
+    }
+
+    [Fact]
     public async Task SetupModeStagingIsAppliedAfterwards()
     {
         using var src = new Side("chat-a");

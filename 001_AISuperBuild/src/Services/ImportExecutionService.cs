@@ -170,6 +170,7 @@ namespace AISuperBuild.Services
             var pendingKbUploads = new List<RAGFileItem>();
             var pendingKbDeletions = new List<string>();
             JToken? assistantToSync = null;
+            Func<Task>? importMcpAgentsAsync = null;
 
             string appDir = PathHelper.GetAppFolderPath();
             string stagingDir = Path.Combine(appDir, "model_staging");
@@ -545,33 +546,40 @@ namespace AISuperBuild.Services
                     else
                     {
                         string json = await File.ReadAllTextAsync(mcpSourcePath, token);
-                        var innerProgress = new Progress<(int current, int total, string agentName)>(status =>
+                        // A malformed file fails here, in staging. The agents and their servers
+                        // have no rollback action, so they reach the backend only in the commit
+                        // phase, after the model uploads.
+                        JsonConvert.DeserializeObject<List<AISuperBuild.DTOs.ExportedAgentDto>>(json);
+                        importMcpAgentsAsync = async () =>
                         {
-                            // The percent is computed the same way as ReportProgress, so
-                            // agent-level messages do not move the bar.
-                            int percent = totalWeight > 0 ? (int)((currentWeight / totalWeight) * 100) : 100;
-                            if (percent > 99) percent = 99;
-                            progress.Report(($"Importing MCP Agent: {status.agentName} ({status.current}/{status.total})...", percent));
-                        });
-                        int imported = await McpImportHelper.ImportMcpAgentsAsync(_mcpService, json, innerProgress, token);
-                        // Failures are taken off the added count first and then off updated. For
-                        // example, with 3 added, 2 updated and 4 failed, the summary shows 0 added
-                        // and 1 updated.
-                        int failed = mcpAgentCount - imported;
+                            var innerProgress = new Progress<(int current, int total, string agentName)>(status =>
+                            {
+                                // The percent is computed the same way as ReportProgress, so
+                                // agent-level messages do not move the bar.
+                                int percent = totalWeight > 0 ? (int)((currentWeight / totalWeight) * 100) : 100;
+                                if (percent > 99) percent = 99;
+                                progress.Report(($"Importing MCP Agent: {status.agentName} ({status.current}/{status.total})...", percent));
+                            });
+                            int imported = await McpImportHelper.ImportMcpAgentsAsync(_mcpService, json, innerProgress, token);
+                            // Failures are taken off the added count first and then off updated. For
+                            // example, with 3 added, 2 updated and 4 failed, the summary shows 0 added
+                            // and 1 updated.
+                            int failed = mcpAgentCount - imported;
                         
-                        int aLeft = addedMcp;
-                        int uLeft = updatedMcp;
-                        int pool = failed;
-                        while (pool > 0)
-                        {
-                            if (aLeft > 0) { aLeft--; pool--; } 
-                            else if (uLeft > 0) { uLeft--; pool--; } 
-                            else break;
-                        }
+                            int aLeft = addedMcp;
+                            int uLeft = updatedMcp;
+                            int pool = failed;
+                            while (pool > 0)
+                            {
+                                if (aLeft > 0) { aLeft--; pool--; } 
+                                else if (uLeft > 0) { uLeft--; pool--; } 
+                                else break;
+                            }
                         
-                        summary.MCPAgents.Added = aLeft;
-                        summary.MCPAgents.Updated = uLeft;
-                        summary.MCPAgents.Failed = failed;
+                            summary.MCPAgents.Added = aLeft;
+                            summary.MCPAgents.Updated = uLeft;
+                            summary.MCPAgents.Failed = failed;
+                        };
                     }
 
                     IncrementProgress(1);
@@ -603,6 +611,8 @@ namespace AISuperBuild.Services
                     await Task.WhenAll(modelUploadTasks);
                     LogHelper.LogDebug("[ImportExec] All model upload jobs finished.");
                 }
+
+                if (importMcpAgentsAsync != null) await importMcpAgentsAsync();
                 
                 // Old backend copies of same-named knowledge-base files are removed only at commit
                 // time, so an aborted import leaves the backend list untouched.
