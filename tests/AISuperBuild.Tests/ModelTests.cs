@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using AISuperBuild.Helpers;
 using AISuperBuild.Models;
 using AISuperBuild.Services.Configuration;
@@ -171,6 +173,24 @@ public class ModelTests : AppDataTest
         await WaitFor(() => Model("Phi-chat-int4").TypeTags.Contains("Image-Text-to-Text"));
         await WaitFor(() => Model("bge-small-embed").TypeTags.Count > 0);
         Assert.Equal(new[] { "Unknown / Local" }, Model("bge-small-embed").TypeTags);
+    }
+
+    [Fact]
+    public async Task EveryModelGetsTagsWhenAPlaceholderIsAddedDuringALookup()
+    {
+        _models.Dispose();
+        var api = new TcpListener(IPAddress.Loopback, 0);
+        api.Start();
+        var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["AppSettings:HuggingFaceUrl"] = "http://" + api.LocalEndpoint }).Build();
+        var models = new ModelService(_config, _middleware.Client, new HuggingFaceTagService(settings));
+        await _middleware.Client.UploadModelAsync(Folder(_home, "a-model"), "a-model", "chat_model", false, "https://huggingface.co/org/a-model");
+        await _middleware.Client.UploadModelAsync(Folder(_home, "b-model"), "b-model", "chat_model", false);
+
+        await _config.LoadConfigAsync();
+        // The tag loader waits for the API's answer on a-model while a placeholder joins the list; then the answer fails.
+        using (await api.AcceptTcpClientAsync()) models.CreatePlaceholderModel("c-model", "chat_model");
+        api.Stop();
+        await WaitFor(() => models.GetAllModels().Single(m => m.ModelInfo.FullName == "b-model").TypeTags.Count > 0);
     }
 
     [Fact]

@@ -117,7 +117,8 @@ namespace AISuperBuild.Services.ModelService
         {
             string localHubPath = _configService.AppConfig?.LocalModelHub ?? string.Empty;
 
-            foreach (var item in models)
+            // A copy: placeholders added or items removed while a lookup is awaited do not end the loop.
+            foreach (var item in models.ToList())
             {
                 // Skip if we already have tags (e.g. from a previous load or serialized data if it was saved back)
                 if (item.TypeTags.Count > 0) continue;
