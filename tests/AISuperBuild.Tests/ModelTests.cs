@@ -194,6 +194,16 @@ public class ModelTests : AppDataTest
     }
 
     [Fact]
+    public async Task WithoutAHubFolderTheModelsAreListedForDownload()
+    {
+        await _config.LoadConfigAsync();
+        _config.AppConfig!.LocalModelHub = "";
+
+        _models.Initialize();
+        Assert.Equal(4, _models.GetAllModels().Count(m => m.Status == ModelStatus.Download));
+    }
+
+    [Fact]
     public async Task SwitchingTheProfileSendsItsModelsAndParametersToTheMiddleware()
     {
         foreach (var m in new[] { "Qwen-chat-int4", "bge-small-embed", "bge-reranker-small" }) Folder(_middleware.ModelHub, m);

@@ -311,6 +311,10 @@ namespace AISuperBuild.Services.ModelService
         /// </summary>
         public MissingModelsResponse GetMissingModels(string modelsAbsPath, IEnumerable<string> requiredModels)
         {
+            // Without a hub path (none in the config) every required model is missing.
+            if (string.IsNullOrEmpty(modelsAbsPath))
+                return new MissingModelsResponse { MissingModels = requiredModels.ToList(), ModelsDirectoryPath = modelsAbsPath };
+
             var modelsDir = new DirectoryInfo(modelsAbsPath);
 
             if (!modelsDir.Exists)
