@@ -153,11 +153,12 @@ namespace AISuperBuild.Services.Model
                 }
             }
 
-            // A job enqueued after the last TryDequeue but before this reset is not processed
-            // until the next submission.
+            // A job enqueued after the last TryDequeue but before this reset found the flag still
+            // set, so the loop starts again for it here.
             lock (_lock)
             {
-                _isProcessingQueue = false;
+                _isProcessingQueue = !_jobQueue.IsEmpty;
+                if (_isProcessingQueue) _ = ProcessQueueAsync();
             }
         }
         
