@@ -115,11 +115,17 @@ namespace AISuperBuild.Services.RAG
                     }
                 }
             }
+            catch
+            {
+                // A loop left by an exception still holds the flag. One that found the queue empty
+                // cleared it under the lock, and a newer loop may hold it by now.
+                lock (_queueLock) _isProcessing = false;
+                throw;
+            }
             finally
             {
                 // The flag is cleared before the completion handler runs, so files queued by that
                 // handler start a new loop.
-                _isProcessing = false;
                 // 队列处理完毕后，通知ViewModel去激活下一组
                 if (QueueProcessingCompleted != null)
                 {
