@@ -129,8 +129,8 @@ public class MCPService : IMCPService
 
     /// <summary>
     /// Stops every running agent except SuperBuilderPrimary. RpcException and
-    /// InvalidOperationException are swallowed, so one failed stop ends the loop quietly and does
-    /// not throw.
+    /// InvalidOperationException are swallowed, per agent for the stops, so one failed stop does
+    /// not keep the later agents running, and nothing is thrown.
     /// </summary>
     public async Task StopMCPAgents()
     {
@@ -147,7 +147,9 @@ public class MCPService : IMCPService
                     {
                         // Stops run one at a time in the order the backend gives; each stop is
                         // awaited before the next.
-                        await _clientService.StopMCPAgentAsync(name);
+                        try { await _clientService.StopMCPAgentAsync(name); }
+                        catch (Grpc.Core.RpcException) { }
+                        catch (InvalidOperationException) { }
                     }
                 }
             }
@@ -183,14 +185,14 @@ public class MCPService : IMCPService
     {
         try
         {
-            // The cached copy is updated whatever response.Success says, and no change event is
-            // raised; the agents are reloaded so their server names follow.
+            // The cached copy is updated only when the backend accepted the edit, and no change
+            // event is raised; the agents are reloaded so their server names follow.
             var response = await _clientService.EditMCPServerAsync(item);
 
             // 1. 尋找快取中的項目
             var cachedItem = _mcpServerList.FirstOrDefault(x => x.Id == item.Id);
 
-            if (cachedItem != null)
+            if (cachedItem != null && response.Success)
             {
                 // 2. 直接修改屬性
                 cachedItem.ServerName = item.ServerName;
@@ -295,10 +297,10 @@ public class MCPService : IMCPService
             var request = new EditMCPAgentRequest { Agent = agent };
             var response = await _clientService.EditMCPAgentAsync(request);
 
-            // Only the local cache is patched; no event fires and nothing is reloaded from the
-            // backend.
+            // Only the local cache is patched, and only when the backend accepted the edit; no
+            // event fires and nothing is reloaded from the backend.
             var cachedItem = _mcpAgentList.FirstOrDefault(x => x.Id == item.Id);
-            if (cachedItem != null)
+            if (cachedItem != null && response.Success)
             {
                 cachedItem.Name = item.Name;
                 cachedItem.Description = item.Description;
