@@ -245,7 +245,7 @@ namespace AISuperBuild.Services.ModelService
             
             if (lowerLink.Contains("huggingface.co", StringComparison.OrdinalIgnoreCase))
             {
-                string id = ExtractIdAfterPrefix(lowerLink, "https://huggingface.co/");
+                string id = ExtractIdAfterPrefix(lowerLink, "huggingface.co/");
                 if (id.StartsWith("models/"))
                 {
                     // 7 is the length of "models/"; for example, "models/org/name" becomes
