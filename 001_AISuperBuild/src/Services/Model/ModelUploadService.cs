@@ -29,8 +29,8 @@ namespace AISuperBuild.Services.Model
                 var sourceDirectory = job.Parameters["SourceDirectory"] as string;
                 var modelTypeStr = job.Parameters["ModelType"] as string;
                 var move = (bool)job.Parameters["MoveDirectory"];
-                // The pipeline stores the link under "DownloadUrl", so "DownloadLink" is read here
-                // and an empty string is used when it is absent.
+                // The Download step stores the link it used under "DownloadLink"; a job without
+                // that step (an upload or a local conversion) sends an empty string.
                 var downloadlink = job.Parameters.GetValueOrDefault("DownloadLink") as string;
                 var downloadUrl = (downloadlink ?? "");
 
