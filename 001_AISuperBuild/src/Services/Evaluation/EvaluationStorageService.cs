@@ -168,7 +168,7 @@ public class EvaluationStorageService : IEvaluationStorageService
             var json = File.ReadAllText(filePath);
             var node = JsonNode.Parse(json);
             // Files whose root is not a JSON object, or that fail to parse, are left as they are
-            // without any error.
+            // without any error; a failed read or write is thrown to the caller.
             if (node is JsonObject jsonObj)
             {
                 jsonObj["description"] = newDescription;
@@ -176,7 +176,7 @@ public class EvaluationStorageService : IEvaluationStorageService
                 File.WriteAllText(filePath, jsonObj.ToJsonString(options));
             }
         }
-        catch
+        catch (JsonException)
         {
         }
     }

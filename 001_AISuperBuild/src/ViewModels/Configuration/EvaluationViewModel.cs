@@ -519,8 +519,19 @@ public class EvaluationViewModel : BaseViewModel, INavigationAware, INavigationE
         // description is left unchanged, so it can never be cleared to empty.
         if (!string.IsNullOrEmpty(result))
         {
-            item.Description = result;
-            _storageService.UpdateDescription(item.Id, result);
+            try
+            {
+                _storageService.UpdateDescription(item.Id, result);
+                item.Description = result;
+            }
+            catch (Exception ex)
+            {
+                await _dialogService.ShowDialogAsync<MessageDialogViewModel, bool?>(m =>
+                {
+                    m.Title = "Error";
+                    m.Message = "Saving the description failed: " + ex.Message;
+                });
+            }
         }
     }
 
