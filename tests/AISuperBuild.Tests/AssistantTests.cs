@@ -78,6 +78,34 @@ public class AssistantTests : AppDataTest
     }
 
     [Fact]
+    public void ANameAnotherProfileHoldsIsRefused()
+    {
+        foreach (var (name, llm) in new[] { ("Helper", "llm-a"), ("Other", "llm-b"), ("Helper", "llm-c") })
+        {
+            var page = Page("New Assistant");
+            page.NewProfileName = name;
+            (page.LlmSelection, page.EmbeddingSelection, page.RerankerSelection) = (llm, "emb-a", "rank-a");
+            page.SaveProfileCommand.Execute(null);
+        }
+        var rename = Page(new AIAssistantItem { Name = "Other" });
+        rename.NewProfileName = "Helper";
+        rename.SaveProfileCommand.Execute(null);
+
+        Assert.True(rename.IsProfileNameInvalid);
+        Assert.Equal(("llm-a", "llm-b"), ((string?)Assistants()["Helper"]!["LlmSelection"], (string?)Assistants()["Other"]!["LlmSelection"]));
+        Assert.Equal(new[] { "Other", "Helper" }, _assistants.GetAllAssistant().Select(a => a.Name));
+
+        // Parameter profiles too.
+        foreach (var tokens in new[] { 256, 512 })
+        {
+            var page = Page("New Configuration");
+            (page.NewProfileName, page.MaxTokenValue) = ("Short", tokens);
+            page.SaveProfileCommand.Execute(null);
+        }
+        Assert.Equal(256.0, _settings.LoadParameterProfiles()["Short"].MaxTokenValue);
+    }
+
+    [Fact]
     public void ParameterProfilesAreCreatedEditedLoadedIntoAnAssistantAndDeleted()
     {
         var profiles = new ParametersConfigViewModel(_settings) { Navigate = (t, p) => _navigated = (t, p) };

@@ -273,8 +273,8 @@ namespace AISuperBuild.ViewModels.Configuration
                 return;
             }
 
-            // Looks the profile up by its new name. Saving under an existing name overwrites that
-            // entry's settings instead of creating a duplicate key.
+            // Looks the profile up by its new name, which the validation allows to be taken only by
+            // the profile being edited; any other name starts a new entry.
             var assistantProfile = _allAssistantProfiles.GetValueOrDefault(NewProfileName) ?? new AssistantProfile();
             CopyViewModelToAssistantProfile(assistantProfile);
             assistantProfile.Date = DateTime.Now;
@@ -353,6 +353,11 @@ namespace AISuperBuild.ViewModels.Configuration
                 {
                     // If it's reserved and you're NOT editing the default profile, it's invalid.
                     ProfileNameErrorMessage = "Cannot use 'Default' as it is a reserved name.";
+                    IsProfileNameInvalid = true;
+                }
+                else if (nameToValidate != _originalProfileName && _allAssistantProfiles.ContainsKey(nameToValidate))
+                {
+                    ProfileNameErrorMessage = "This name is already in use.";
                     IsProfileNameInvalid = true;
                 }
             }
@@ -1260,6 +1265,12 @@ namespace AISuperBuild.ViewModels.Configuration
             if (IsProfileNameInvalid) return;
 
             var profiles = _settingsService.LoadParameterProfiles();
+            if (NewProfileName != _originalProfileName && profiles.ContainsKey(NewProfileName))
+            {
+                ProfileNameErrorMessage = "This name is already in use.";
+                IsProfileNameInvalid = true;
+                return;
+            }
             if (_currentMode == PageMode.EditConfiguration) profiles.Remove(_originalProfileName);
             profiles[NewProfileName] = new ParameterProfile
             {
