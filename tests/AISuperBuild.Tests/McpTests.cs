@@ -99,6 +99,24 @@ public class McpTests : AppDataTest
     }
 
     [Fact]
+    public async Task ALeftAgentsPageNoLongerActsOnTheAgents()
+    {
+        await _mcp.InitializeAsync();
+        await _mcp.AddMCPAgentAsync(new MCPAgentItem(0, "helper", "d", "p", new RepeatedField<int>(), ""));
+        _mcp.UpdateAgentAvailability(Agent("helper").Id, true);
+        var page = new AgentManagementViewModel(null!, new PendingDialogs(), _mcp) { Navigate = (_, _) => { } };
+        while (page.DisplayMCPAgentList.Count == 0) await Task.Delay(50);
+        page.Dispose();
+
+        // Each visit makes a new page; only the shown one may store (and stop) a toggled agent.
+        Agent("helper").IsAvailable = false;
+
+        var reread = new MCPService(_middleware.Client);
+        await reread.InitializeAsync();
+        Assert.True(reread.GetMCPAgentsList().Single().IsAvailable);
+    }
+
+    [Fact]
     public async Task AgentsImportAddsMissingServersFirst()
     {
         await _mcp.InitializeAsync();

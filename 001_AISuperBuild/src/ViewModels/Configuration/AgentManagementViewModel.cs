@@ -611,12 +611,15 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
     }
     private bool CanGoToNextPage() => CurrentPage < TotalPages;
     /// <summary>
-    /// Detaches from the service events. Without this, the service keeps the view model reachable
-    /// and it keeps refreshing after it leaves the screen.
+    /// Detaches from the service events and from the service's agent items (a late rebuild no
+    /// longer attaches either). Without this, the service keeps the view model reachable, it keeps
+    /// refreshing after it leaves the screen, and every visit adds a handler to the shared agents.
     /// </summary>
     public void Dispose()
     {
         _mcpService.ServerDataChanged -= OnServerDataChanged;
         _mcpService.OnAgentDataChanged -= OnDataChanged;
+        DisplayMCPAgentList.CollectionChanged -= OnDisplayListCollectionChanged;
+        foreach (var item in DisplayMCPAgentList) item.PropertyChanged -= OnMCPAgentItemPropertyChanged;
     }
 }
