@@ -636,6 +636,8 @@ namespace AISuperBuild.ViewModels.Configuration
             var filteredAssistants = sourceAssistants.ToList();
 
             TotalItems = filteredAssistants.Count;
+            // A shorter list (say the last page's only assistant was deleted) goes back to its last page.
+            if (CurrentPage > TotalPages && TotalPages > 0) CurrentPage = TotalPages;
 
             // 4. Pagination
             var paginatedItems = filteredAssistants.Skip((CurrentPage - 1) * PageSize).Take(PageSize);
