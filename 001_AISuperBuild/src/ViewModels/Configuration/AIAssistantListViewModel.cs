@@ -593,6 +593,13 @@ namespace AISuperBuild.ViewModels.Configuration
             }
             catch (Exception)
             {
+                await _dialogService.ShowDialogAsync<WarningDialogViewModel, bool>(vm =>
+                {
+                    vm.Title = "Error";
+                    vm.Message = "Export failed. The assistant configuration could not be read or the file could not be written.";
+                    vm.PrimaryButtonText = "OK";
+                    vm.IsSecondaryButtonVisible = false;
+                });
             }
         }
 
