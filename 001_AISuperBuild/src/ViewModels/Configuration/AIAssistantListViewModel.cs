@@ -137,8 +137,8 @@ namespace AISuperBuild.ViewModels.Configuration
 
         public bool KeepOneAvailableVM
         {
-            get => _isKeepOneAvailableVisible;
-            set => SetProperty(ref _isKeepOneAvailableVisible, value);
+            get => _keepOneAvailableVM;
+            set => SetProperty(ref _keepOneAvailableVM, value);
         }
 
         /// <summary>
