@@ -289,8 +289,16 @@ namespace AISuperBuild.ViewModels.Configuration
                 {
                     var existingContent = await File.ReadAllTextAsync(targetPath);
                     // A blank or missing config file is treated as an empty object so the import
-                    // can still be written.
-                    existingJson = string.IsNullOrWhiteSpace(existingContent) ? new JObject() : JObject.Parse(existingContent);
+                    // can still be written. A corrupt one is no fault of the selected file, so it
+                    // gets the general error message rather than the invalid-file one.
+                    try
+                    {
+                        existingJson = string.IsNullOrWhiteSpace(existingContent) ? new JObject() : JObject.Parse(existingContent);
+                    }
+                    catch (JsonException ex)
+                    {
+                        throw new InvalidDataException("The existing assistant configuration is not valid JSON.", ex);
+                    }
                 }
                 else
                 {
