@@ -259,6 +259,8 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
         }
         var sortedList = mcpAgents.ToList();
         TotalItems = sortedList.Count;
+        // A shorter list (say the last page's only agent was deleted) goes back to its last page.
+        if (CurrentPage > TotalPages && TotalPages > 0) CurrentPage = TotalPages;
         // Skips the earlier pages, e.g. page 3 with size 20 skips 40 items and takes the next 20.
         var pagedItems = sortedList.Skip((CurrentPage - 1) * PageSize).Take(PageSize);
         foreach (var item in pagedItems)
