@@ -270,6 +270,8 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
             item.IsStarted = activeAgentNames.Contains(item.Name);
             DisplayMCPAgentList.Add(item);
         }
+        // The header checkbox follows the rebuilt page.
+        UpdateSelectionStatus();
     }
 
     private async Task CreateNewAgent()
