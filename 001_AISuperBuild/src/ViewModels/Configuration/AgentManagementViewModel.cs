@@ -359,8 +359,15 @@ public class AgentManagementViewModel : BaseViewModel, INavigationEvents, INavig
         // as Cancel.
         if (isConfirmed)
         {
-            await _mcpService.RemoveMCPAgentAsync(item);
-            UpdateDisplayList();
+            try
+            {
+                await _mcpService.RemoveMCPAgentAsync(item);
+                UpdateDisplayList();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Failed to delete Agent: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 
