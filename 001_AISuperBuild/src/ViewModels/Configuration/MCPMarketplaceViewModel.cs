@@ -807,7 +807,7 @@ public class MCPMarketplaceViewModel : BaseViewModel, INavigationAware
         }
         catch (Exception)
         {
-            // ignore
+            ShowNotification(item.Name, $"Failed to remove the MCP server: {item.Name}", NotificationType.Error);
         }
         finally
         {
