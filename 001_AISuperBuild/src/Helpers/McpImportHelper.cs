@@ -129,8 +129,8 @@ namespace AISuperBuild.Helpers
                     // with no matching name in the list are dropped.
                     var serverNamesStr = string.Join(", ", newServerIds.Select(id => currentServers.FirstOrDefault(s => s.Id == id)?.Name).Where(n => !string.IsNullOrEmpty(n)));
 
-                    // currentAgents is read only once, before the loop. Two imported agents whose
-                    // names differ only in case would therefore both take the add path.
+                    // currentAgents is the service's own list, which an add reloads in place, so a
+                    // later entry with the same name (in any case) takes the edit path.
                     var existingAgent = currentAgents.FirstOrDefault(a => string.Equals(a.Name, agentDto.Name, StringComparison.OrdinalIgnoreCase));
                     
                     if (existingAgent != null)
