@@ -52,16 +52,15 @@ namespace AISuperBuild.Helpers
                     // then still references the existing server with its old settings.
                     if (existingServer != null)
                     {
-                        // Update command/env/args/url
-                        existingServer.Command = serverDto.Command;
-                        existingServer.Url = serverDto.Url;
-                        existingServer.Args = serverDto.Args;
+                        // Update command/env/args/url on a copy; the service updates its cached
+                        // server only when the backend accepts the edit.
+                        var editedServer = new MCPServerItem(existingServer.Id, existingServer.ServerName, serverDto.Command, serverDto.Args, serverDto.Url, existingServer.Env);
                         // Exports leave Env empty, so an empty one keeps the stored variables.
-                        if (!string.IsNullOrEmpty(serverDto.Env)) existingServer.Env = serverDto.Env;
+                        if (!string.IsNullOrEmpty(serverDto.Env)) editedServer.Env = serverDto.Env;
                         
                         try 
                         {
-                            var editResult = await mcpService.EditMCPServerAsync(existingServer);
+                            var editResult = await mcpService.EditMCPServerAsync(editedServer);
                             newServerIds.Add(existingServer.Id);
                             if (!editResult.Success)
                             {
