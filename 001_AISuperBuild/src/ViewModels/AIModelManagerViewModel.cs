@@ -378,7 +378,7 @@ namespace AISuperBuild.ViewModels
         /// Returns true only for the exact reply "Models are loaded"; a missing file, a missing
         /// profile or any exception gives false.
         /// </summary>
-        private async Task<bool> SetModelsAsync()
+        private async Task<bool> SetModelsAsync(string assistantName)
         {
             string llmPath = string.Empty;
             string embedPath = string.Empty;
@@ -393,7 +393,7 @@ namespace AISuperBuild.ViewModels
                     string json = File.ReadAllText(filePath);
                     var root = JObject.Parse(json);
 
-                    var targetConfig = root[SelectedConfiguration.DisplayName];
+                    var targetConfig = root[assistantName];
 
                     if (targetConfig != null)
                     {
@@ -619,10 +619,10 @@ namespace AISuperBuild.ViewModels
                                 // path, wait, confirm the service is up, then load explicitly.
                                 // Parameters go last, after the server is back, so they are not
                                 // lost to a reload.
-                                await UpdatedSetActiveModelAsync(assistantsJson);
+                                await UpdatedSetActiveModelAsync(assistantsJson, newConfig.DisplayName);
 
                                 // The LLM_Server.py --active endpoint now automatically loads the models.
-                                await SetModelsAsync();
+                                await SetModelsAsync(newConfig.DisplayName);
 
                                 // A fixed three-second pause gives the service time to begin
                                 // restarting before readiness is polled.
@@ -633,14 +633,14 @@ namespace AISuperBuild.ViewModels
                                 await LoadBackendModelsAsync();
 
                                 // B. Update Backend Parameters (Temperature, etc.) regardless of model change
-                                if (!await UpdatedParametersAsync(assistantsJson))
+                                if (!await UpdatedParametersAsync(assistantsJson, newConfig.DisplayName))
                                 {
                                 }
                             }
                             else
                             {
                                 // C. Update Backend Parameters (Temperature, etc.) regardless of model change
-                                await UpdatedParametersAsync(assistantsJson);
+                                await UpdatedParametersAsync(assistantsJson, newConfig.DisplayName);
 
                                 // D. Inform backend it's ready (used by C++ caching logic)
                                 if (!await CheckBackendServiceReadyAsync()) return;
@@ -712,16 +712,15 @@ namespace AISuperBuild.ViewModels
         /// bookkeeping fields. Values are forwarded with their JSON types; nested values are sent
         /// as text. Returns false when the profile is missing or anything throws.
         /// </summary>
-        private async Task<bool> UpdatedParametersAsync(JObject assistantsJson)
+        private async Task<bool> UpdatedParametersAsync(JObject assistantsJson, string assistantName)
         {
             try
             {
                 var parameterManager = new ParameterManager();
 
-                // Looks up the profile by the current SelectedConfiguration, not by the profile
-                // passed to the switch, so a selection change made mid-switch changes which
-                // profile is sent.
-                var parametersJson = assistantsJson[SelectedConfiguration.DisplayName] as JObject;
+                // Looks up the profile the switch was started for, so a selection change made
+                // mid-switch does not send another profile's parameters with these models.
+                var parametersJson = assistantsJson[assistantName] as JObject;
                 if (parametersJson != null)
                 {
                     // Fields to exclude from parameters (they are identified by model_type in models array)
@@ -868,7 +867,7 @@ namespace AISuperBuild.ViewModels
         /// ranker entries are always the built-in fixed models, whatever the profile selects. Only
         /// the LLM comes from the profile.
         /// </summary>
-        private async Task<bool> UpdatedSetActiveModelAsync(JObject assistantsJson)
+        private async Task<bool> UpdatedSetActiveModelAsync(JObject assistantsJson, string assistantName)
         {
             if (SelectedConfiguration == null)
                 return false;
@@ -898,7 +897,7 @@ namespace AISuperBuild.ViewModels
                     return false;
 
                 // Get user-selected config values
-                var selectedAssistantSection = assistantsJson[SelectedConfiguration.DisplayName];
+                var selectedAssistantSection = assistantsJson[assistantName];
 
                 if (selectedAssistantSection != null)
                 {
